@@ -209,7 +209,7 @@ namespace BRARARIO.Common
         /// </summary>
         /// <param name="nowTime"></param>
         /// <returns></returns>
-        public static DateTime GetNextOnLineTime(Sql dbHelper,string zone,string ward,DateTime nowTime, IOrderType orderType, DateTime? expandTime)
+        public static DateTime GetNextOnLineTime(Sql dbHelper,string zone,string ward,DateTime nowTime, IOrderType orderType, DateTime? expandTime = null)
         {
             try
             {

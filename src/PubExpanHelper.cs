@@ -1567,8 +1567,9 @@ namespace BRARARIO.Common
                     // are kept even if the caller's expansion is rolled back.
                     using (TransactionScope transaction = new TransactionScope(TransactionScopeOption.Suppress))
                     {
-                        using (SqlConnection conn = new SqlConnection(connectionString))
+                        using (System.Data.Common.DbConnection conn = Sql.GetFactory("HealthCare").CreateConnection())
                         {
+                            conn.ConnectionString = connectionString;
                             // BindDT uses the first detail row's VisitNo to fill in department
                             // fields on the master row that are still blank. It must run before
                             // the master insert.
