@@ -53,7 +53,7 @@ namespace BRARARIO.Common.Tests
             Assert.Equal(typeof(decimal), dt.Columns["Amount"].DataType);
             Assert.Equal("V2", dt.Rows[1]["VisitNo"]);
             Assert.Equal(DataRowState.Unchanged, dt.Rows[0].RowState);
-            Assert.Equal(0, BriviviaHisProxy.ToDataTableTow(new List<Fee>()).Columns.Count);
+            Assert.Empty(BriviviaHisProxy.ToDataTableTow(new List<Fee>()).Columns);
         }
 
         private static DataSet FreezeReply(string errNo, bool withOut)
