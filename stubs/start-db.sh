@@ -2,12 +2,12 @@
 # Stand-in for the HealthCare Microsoft SQL Server host, used only here: starts Debian's PostgreSQL 15 on
 # 127.0.0.1:54329 (data dir /tmp/brarario-pg, trust auth), recreates database HealthCare and loads db/HealthCare.sql
 # (and any further T-SQL files given as arguments) through the SQL Server stand-in (stubs/SqlServerStandIn) under Mono.
-# Usage: stubs/start-db.sh [more.sql ...]   (idempotent)
+# Usage: stubs/start-db.sh [more.sql ...]   (idempotent; STANDIN_PGPORT / STANDIN_PGDATA change port and data dir)
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 PGBIN=/usr/lib/postgresql/15/bin
-PGDATA=/tmp/brarario-pg
-PORT=54329
+PGDATA="${STANDIN_PGDATA:-/tmp/brarario-pg}"
+PORT="${STANDIN_PGPORT:-54329}"
 CONN="Host=127.0.0.1;Port=$PORT;Database=HealthCare;Username=postgres"
 
 if [ ! -x "$PGBIN/pg_ctl" ]; then
