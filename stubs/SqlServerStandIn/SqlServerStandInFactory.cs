@@ -20,6 +20,22 @@ namespace SqlServerStandIn
         /// <summary>The instance DbProviderFactories hands out.</summary>
         public static readonly SqlServerStandInFactory Instance = new SqlServerStandInFactory();
 
+        /// <summary>
+        /// Mono only: the first use of System.Web's HttpRuntime (the library's expansion log reads HttpRuntime.AppDomainAppPath)
+        /// puts ASP.NET's configuration system in place of the host's, so its connectionStrings vanish. The factory is loaded
+        /// before any such use: let it happen now, then put a fresh configuration system of the host back.
+        /// </summary>
+        static SqlServerStandInFactory()
+        {
+            var change = typeof(System.Configuration.ConfigurationManager).GetMethod("ChangeConfigurationSystem",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Type client = typeof(System.Configuration.ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+            if (change != null && client != null && System.Web.HttpRuntime.AppDomainAppPath == null)
+            {
+                change.Invoke(null, new[] { Activator.CreateInstance(client, true) });
+            }
+        }
+
         public override DbConnection CreateConnection() { return new StandInConnection(); }
         public override DbCommand CreateCommand() { return new StandInCommand(); }
         public override DbParameter CreateParameter() { return new StandInParameter(); }
