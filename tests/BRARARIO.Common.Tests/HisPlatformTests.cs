@@ -1,8 +1,6 @@
 using System;
-using System.Configuration;
 using System.Data;
 using System.Linq;
-using System.Reflection;
 using System.ServiceModel;
 using System.Xml.Linq;
 using BRARARIO.Common.Expand;
@@ -19,21 +17,6 @@ namespace BRARARIO.Common.Tests
     internal static class His
     {
         internal const string Url = "http://127.0.0.1:18080/HisApplay";
-
-        /// <summary>
-        /// Mono only: the first use of System.Web's HttpRuntime (PubExpanHelper.AddExpandLog reads HttpRuntime.AppDomainAppPath)
-        /// puts ASP.NET's configuration system in place of the application's, so App.config's connection strings vanish.
-        /// Lets that happen here, then puts a fresh application configuration system back (no such method on .NET Framework).
-        /// </summary>
-        static His()
-        {
-            MethodInfo change = typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            Type client = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-            if (change != null && client != null && System.Web.HttpRuntime.AppDomainAppPath == null)
-            {
-                change.Invoke(null, new[] { Activator.CreateInstance(client, true) });
-            }
-        }
 
         /// <summary>Db.Reset, then both platform addresses; BriviviaHisProxy caches the first value it reads, so it is always this one.</summary>
         internal static void Reset()
