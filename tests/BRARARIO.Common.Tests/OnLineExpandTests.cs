@@ -29,11 +29,6 @@ namespace BRARARIO.Common.Tests
             Db.Exec("INSERT INTO dbo.MedCodeSpecialSet (ItemCode, ItemName, VisibleType, VisibleName) VALUES ('S1', N'一级护理', 1, N'护理'), ('S2', N'二级护理', 1, N'护理')");
         }
 
-        private static DataTable Rows(string sql, params object[] values)
-        {
-            return Db.Query(sql, values);
-        }
-
         private static object[] Column(DataTable dt, string column)
         {
             return dt.Rows.Cast<DataRow>().Select(r => r[column]).ToArray();
@@ -64,7 +59,7 @@ namespace BRARARIO.Common.Tests
             Assert.Contains("展开治疗时发生错误", Assert.Single(err).Value);
             foreach (string orderNo in ok.Keys)
             {
-                DataTable doses = Rows("SELECT o.PreExecTime, i.Dose, i.CheckStatus, i.CheckUser, i.CheckTime FROM dbo.MedExpanOrder o JOIN dbo.MedExpanItem i ON i.RecordId = o.RecordId WHERE o.OrderNo = @p0 ORDER BY o.PreExecTime", orderNo);
+                DataTable doses = Db.Query("SELECT o.PreExecTime, i.Dose, i.CheckStatus, i.CheckUser, i.CheckTime FROM dbo.MedExpanOrder o JOIN dbo.MedExpanItem i ON i.RecordId = o.RecordId WHERE o.OrderNo = @p0 ORDER BY o.PreExecTime", orderNo);
                 Assert.Equal(new object[] { start.AddHours(1), start.AddHours(9) }, Column(doses, "PreExecTime"));
                 Assert.Equal(new object[] { 1, 1 }, Column(doses, "CheckStatus"));   // checked on insert
                 Assert.Equal("DBA", doses.Rows[0]["CheckUser"]);
@@ -72,16 +67,19 @@ namespace BRARARIO.Common.Tests
                 Assert.Equal(orderNo == "D1" ? 2m : 1m, doses.Rows[0]["Dose"]);
                 Assert.Equal(start.Date.AddHours(22), Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = @p0", orderNo));
             }
-            Assert.Equal(new object[] { 3.5m, 3.5m }, Column(Rows("SELECT c.BillingPrice FROM dbo.MedExpandItemCharge c JOIN dbo.MedExpanOrder o ON o.RecordId = c.RecordId WHERE o.OrderNo = 'D1'"), "BillingPrice"));
+            Assert.Equal(new object[] { 3.5m, 3.5m }, Column(Db.Query("SELECT c.BillingPrice FROM dbo.MedExpandItemCharge c JOIN dbo.MedExpanOrder o ON o.RecordId = c.RecordId WHERE o.OrderNo = 'D1'"), "BillingPrice"));
             Assert.Equal(0L, Db.Scalar("SELECT COUNT(*) FROM dbo.MedExpanOrder WHERE OrderNo = 'X1'"));
-            Assert.Equal(new object[] { "X1" }, Column(Rows("SELECT OrderNo FROM dbo.ExpandMedOrderQueue"), "OrderNo"));
-            Assert.Equal(new object[] { "S1" }, Column(Rows("SELECT ItemCode FROM dbo.MedOrderAddons WHERE VisitNo = 'V001'"), "ItemCode"));
+            Assert.Equal(new object[] { "X1" }, Column(Db.Query("SELECT OrderNo FROM dbo.ExpandMedOrderQueue"), "OrderNo"));
+            Assert.Equal(new object[] { "S1" }, Column(Db.Query("SELECT ItemCode FROM dbo.MedOrderAddons WHERE VisitNo = 'V001'"), "ItemCode"));
 
             // Tasks: two doses each; drugs 1, treatments 2, and the examination's request 3 (once per dose).
-            Assert.Equal(new object[] { 6L, 4L, 2L }, Column(Rows("SELECT TaskType, COUNT(*) AS N FROM dbo.SITask GROUP BY TaskType ORDER BY TaskType"), "N"));
+            Assert.Equal(new object[] { 6L, 4L, 2L }, Column(Db.Query("SELECT TaskType, COUNT(*) AS N FROM dbo.SITask GROUP BY TaskType ORDER BY TaskType"), "N"));
+            Assert.Equal(new object[] { "C001", "V001", "D1-1", start.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss"), "住院药品医嘱执行" },
+                         Db.Query("SELECT t.ChartNo, t.VisitNo, t.OtherNo2, t.OtherNo3, t.OtherName FROM dbo.SITask t JOIN dbo.MedExpanOrder o ON CAST(o.RecordId AS varchar(50)) = t.OtherNo1 WHERE o.OrderNo = 'D1' ORDER BY OtherNo3").Rows[0].ItemArray);
+            Assert.Equal(new object[] { "T4-1", "T4-1" }, Column(Db.Query("SELECT OtherNo1 FROM dbo.SITask WHERE TaskType = 3"), "OtherNo1"));
 
             // One order-level log per order, with the patient's department and ward; the failure is logged as status 0.
-            DataTable logs = Rows("SELECT m.ExpandType, m.ExpandStatus, m.DepartNo, m.DepartName, m.DepartCode, m.ReMark, COUNT(d.LogDtID) AS N FROM dbo.Log_MedExpandMt m LEFT JOIN dbo.Log_MedExpandDt d ON d.LogMtID = m.LogMtID GROUP BY m.ExpandType, m.ExpandStatus, m.DepartNo, m.DepartName, m.DepartCode, m.ReMark ORDER BY m.ExpandStatus, m.ReMark");
+            DataTable logs = Db.Query("SELECT m.ExpandType, m.ExpandStatus, m.DepartNo, m.DepartName, m.DepartCode, m.ReMark, COUNT(d.LogDtID) AS N FROM dbo.Log_MedExpandMt m LEFT JOIN dbo.Log_MedExpandDt d ON d.LogMtID = m.LogMtID GROUP BY m.ExpandType, m.ExpandStatus, m.DepartNo, m.DepartName, m.DepartCode, m.ReMark ORDER BY m.ExpandStatus, m.ReMark");
             Assert.Equal(6, logs.Rows.Count);
             Assert.Equal(new object[] { 0, 1, 1, 1, 1, 1 }, Column(logs, "ExpandStatus"));
             Assert.Equal(new object[] { 1L, 2L, 2L, 2L, 2L, 2L }, Column(logs, "N"));
@@ -110,7 +108,7 @@ namespace BRARARIO.Common.Tests
             Sql sql = new Sql("HealthCare");
 
             PubExpanHelper.SpecialOrder(sql, dt);
-            DataTable addons = Rows("SELECT VisitNo, VisibleType, VisibleName, ItemCode, ItemName, UpdateUser, UpdateTime FROM dbo.MedOrderAddons");
+            DataTable addons = Db.Query("SELECT VisitNo, VisibleType, VisibleName, ItemCode, ItemName, UpdateUser, UpdateTime FROM dbo.MedOrderAddons");
             Assert.Equal(new object[] { "V001", 1, "护理", "S1", "一级护理", "N1", DateTime.Today }, Assert.Single(addons.Rows.Cast<DataRow>()).ItemArray);
 
             // Without a CheckUser column the expansion user 9199 is recorded.
@@ -119,7 +117,7 @@ namespace BRARARIO.Common.Tests
             noUser.Columns.Add("ItemCode");
             noUser.Rows.Add("V001", "S2");
             PubExpanHelper.SpecialOrder(sql, noUser.Rows[0]);
-            DataRow row = Assert.Single(Rows("SELECT ItemCode, UpdateUser FROM dbo.MedOrderAddons").Rows.Cast<DataRow>());
+            DataRow row = Assert.Single(Db.Query("SELECT ItemCode, UpdateUser FROM dbo.MedOrderAddons").Rows.Cast<DataRow>());
             Assert.Equal(new object[] { "S2", "9199" }, row.ItemArray);
         }
 
@@ -134,7 +132,7 @@ namespace BRARARIO.Common.Tests
             batch.MedExpandDtList.Add(new Log_MedExpandDtEntity { VisitNo = "V001", ItemNo = "T1-1", PreExecTime = start, UpdateTime = start });
             Assert.True(PubExpanHelper.AddExpandLog(batch));
             Assert.True(PubExpanHelper.AddExpandLog(PubCommon.CreateLogModel(1, "", 2)));   // order-level: kept without details
-            DataTable logs = Rows("SELECT ExpandType, DepartNo, ReMark FROM dbo.Log_MedExpandMt ORDER BY ExpandType DESC");
+            DataTable logs = Db.Query("SELECT ExpandType, DepartNo, ReMark FROM dbo.Log_MedExpandMt ORDER BY ExpandType DESC");
             Assert.Equal(new object[] { 2, 1 }, Column(logs, "ExpandType"));
             Assert.Equal(new object[] { "D01", DBNull.Value }, Column(logs, "DepartNo"));
             Assert.Equal("T1-1", Db.Scalar("SELECT ItemNo FROM dbo.Log_MedExpandDt WHERE LogMtID = @p0", batch.MedExpandMt.LogMtID));
@@ -156,7 +154,7 @@ namespace BRARARIO.Common.Tests
                 db.AddTask(new TaskModel { ChartNo = "C001", VisitNo = "V001", OtherNo1 = row["ItemNo"].ToString(), TaskType = TaskType.住院药品医嘱执行 }, row);
             }
 
-            Assert.Equal(new object[] { "P1", "T2" }, Column(Rows("SELECT OtherNo1 FROM dbo.SITask ORDER BY TaskId"), "OtherNo1"));
+            Assert.Equal(new object[] { "P1", "T2" }, Column(Db.Query("SELECT OtherNo1 FROM dbo.SITask ORDER BY TaskId"), "OtherNo1"));
             Assert.Equal(1, Db.Scalar("SELECT TaskType FROM dbo.SITask WHERE OtherNo1 = 'P1'"));
         }
 
