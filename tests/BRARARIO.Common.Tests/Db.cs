@@ -113,18 +113,5 @@ namespace BRARARIO.Common.Tests
             }
         }
 
-        /// <summary>
-        /// Under Mono, the first use of System.Web's HttpRuntime (PubExpanHelper.AddExpandLog reads AppDomainAppPath) swaps
-        /// the configuration system for the web one, which in the test's AppDomain no longer sees this project's App.config.
-        /// Running that swap once here and putting the original system back keeps the connection strings readable.
-        /// </summary>
-        static Db()
-        {
-            System.Reflection.FieldInfo field = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            object original = field == null ? null : field.GetValue(null);
-            Type httpRuntime = Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-            if (httpRuntime != null) System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(httpRuntime.TypeHandle);
-            if (original != null) field.SetValue(null, original);
-        }
     }
 }
