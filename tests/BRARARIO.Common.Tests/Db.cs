@@ -112,5 +112,21 @@ namespace BRARARIO.Common.Tests
                 Exec("INSERT INTO dbo.ExpandMedOrderQueue (OrderNo) VALUES (@p0)", orderNo);
             }
         }
+
+        /// <summary>
+        /// Under Mono the first touch of System.Web.HttpRuntime (PubExpanHelper.AddExpandLog reads AppDomainAppPath)
+        /// swaps in the web configuration system, which in a test AppDomain no longer sees App.config's connection
+        /// strings. The runtime is started here once and the application configuration put back.
+        /// </summary>
+        static Db()
+        {
+            System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            System.Reflection.FieldInfo field = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", flags);
+            Type runtime = Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
+            if (field == null || runtime == null) return;
+            object appConfig = field.GetValue(null);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(runtime.TypeHandle);
+            field.SetValue(null, appConfig);
+        }
     }
 }
