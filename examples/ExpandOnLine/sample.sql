@@ -2,9 +2,7 @@
 -- (T0001, twice a day) and one queued drug order (D0001, twice a day). Load with
 --   bash stubs/start-db.sh examples/ExpandOnLine/sample.sql
 -- Times are relative to GETDATE(): the orders start today at 07:00 and the ward's schedule expands up to today 22:00,
--- so ExpandOnLine writes the doses of 08:00 and 16:00 today for each order. No site parameter is needed: the ward has
--- its schedule. Without the HIS platform (site parameter 公用_HIS平台接口地址) the cost-freeze check logs an error and
--- the patient counts as not frozen.
+-- so ExpandOnLine writes the doses of 08:00 and 16:00 today for each order.
 INSERT INTO dbo.Depart (DepartCode, DepartName, Zone, DepartType, IsDel)
 VALUES ('A', N'住院一区', NULL, '98', 0), ('W01', N'内科一病房', 'A', '99', 0), ('D01', N'内科', 'A', '1', 0)
 -- Zone A makes today; ward W01 expands drugs (OrderType 1) and treatments (2) at 22:00.
@@ -32,4 +30,13 @@ INSERT INTO dbo.MedItem (ItemNo, OrderNo, PairItemNo, PairNo, OrderType, ItemCod
 VALUES ('T0001-1', 'T0001', 'T0001-1', '1', 1, 'F200', N'雾化吸入', 1, N'次', 1, 0, N'次', 'BID', N'每日两次', 0, 0, 0, 0, 'N', 'DR1'),
        ('D0001-1', 'D0001', 'D0001-1', '1', 2, 'D100', N'阿司匹林肠溶片', 100, 'mg', 1, 1, N'片', 'BID', N'每日两次', 0, 0, 0, 0, 'N', 'DR1')
 INSERT INTO dbo.ExpandMedOrderQueue (OrderNo) VALUES ('T0001'), ('D0001')
+GO
+-- Site parameters: the HIS platform (here the stand-in started by stubs/start-his.sh, which answers an unknown visit
+-- as not frozen) and the intravenous-mixing pharmacy's hours, with no extension day.
+INSERT INTO dbo.SiteParamCtrl (SiteNo, ParamID, ParamValue)
+VALUES ('0000', N'公用_HIS平台接口地址', 'http://127.0.0.1:18080/HisApplay'),
+       ('0000', N'公用_预约挂号平台地址', 'http://127.0.0.1:18080/HisApplay'),
+       ('0000', N'药品展开_静脉配药房上班时间', '08:00'), ('0000', N'药品展开_静脉配药房下班时间', '17:00'),
+       ('0000', N'药品展开_住院非静脉配上班时间配药药房', 'YF01'), ('0000', N'药品展开_静脉配药品延长天数', '0')
+INSERT INTO dbo.ApplictionRef (source, OrderType, Application) VALUES (4, 5, 'PIVA01')
 GO
