@@ -1426,12 +1426,13 @@ namespace BRARARIO.Common
         }
         /// <summary>
         /// Unlike SetLog, exceptions from expand propagate to the caller here.
+        /// A success keeps the status the expansion set (1, or 2 for an order it left alone).
         /// </summary>
         public static DataResult SetLogResult(string iOrder, Func<string, LogModel, DataResult> expand)
         {
             LogModel model = PubCommon.CreateLogModel(1, "", 1);
             DataResult result = expand(iOrder, model);
-            model.MedExpandMt.ExpandStatus = result.Success ? 1 : 0;
+            model.MedExpandMt.ExpandStatus = result.Success ? model.MedExpandMt.ExpandStatus : 0;
             AddExpandLog(model);
             return result;
         }
