@@ -21,31 +21,21 @@ namespace BRARARIO.Common.Tests
                     Today.AddDays(-1), Today, Today.AddDays(1), Today.AddDays(2));
             Db.Schedule("W01", (int)IOrderType.药品, "14:00", "13:00");
             Db.Usage("BID", "08:00", "16:00");
-            Db.Exec("INSERT INTO dbo.DrugSet (ItemCode, SaleUnit, DoseUnit, Divisor, IsAddCount, ExpireHour) VALUES ('I001', N'支', N'支', 1, 0, 0), ('I002', N'盒', N'片', 3, 1, 0)");
+            Db.Exec(@"INSERT INTO dbo.DrugSet (ItemCode, SaleUnit, DoseUnit, Divisor, IsAddCount, ExpireHour) VALUES ('I001', N'支', N'支', 1, 0, 0),
+                    ('I002', N'盒', N'片', 3, 1, 0), ('I003', N'盒', N'片', 3, 1, 12)");
         }
 
         /// <summary>The dose times written for an order, in time order.</summary>
-        private static DateTime[] Times(string orderNo)
-        {
-            return Rows(orderNo).Select(r => (DateTime)r["PreExecTime"]).ToArray();
-        }
+        private static DateTime[] Times(string orderNo) => Rows(orderNo).Select(r => (DateTime)r["PreExecTime"]).ToArray();
 
-        private static DataRow[] Rows(string orderNo)
-        {
-            return Db.Query(@"SELECT o.RecordId, o.PreExecTime, i.TotDrugQty, i.InvNo FROM dbo.MedExpanOrder o
-                              JOIN dbo.MedExpanItem i ON i.RecordId = o.RecordId WHERE o.OrderNo = @p0 ORDER BY o.PreExecTime", orderNo).Rows.Cast<DataRow>().ToArray();
-        }
+        private static DataRow[] Rows(string orderNo) => Db.Query(@"SELECT o.RecordId, o.PreExecTime, i.TotDrugQty, i.InvNo FROM dbo.MedExpanOrder o
+            JOIN dbo.MedExpanItem i ON i.RecordId = o.RecordId WHERE o.OrderNo = @p0 ORDER BY o.PreExecTime", orderNo).Rows.Cast<DataRow>().ToArray();
 
-        private static object ExpandTime(string orderNo)
-        {
-            return Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = @p0", orderNo);
-        }
+        private static object ExpandTime(string orderNo) => Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = @p0", orderNo);
 
         /// <summary>Expands with an explicit cut-off (nowExpandTime), as the nurse's station does.</summary>
-        private DataResult ExpandUntil(string orderNo, DateTime cutOff)
-        {
-            return helper.ExpandInProfileByOrder(orderNo, true, cutOff, 0m, "8188", null, null, null, null, null);
-        }
+        private DataResult ExpandUntil(string orderNo, DateTime cutOff) =>
+            helper.ExpandInProfileByOrder(orderNo, true, cutOff, 0m, "8188", null, null, null, null, null);
 
         /// <summary>The intravenous mixing (PIVA) pharmacy: works 09:00-17:00, other pharmacy P2, cut-off extended by extendDay days.</summary>
         private static void Piva(int extendDay)
@@ -68,7 +58,7 @@ namespace BRARARIO.Common.Tests
             DataRow dose = Assert.Single(Rows("D1"));
             Assert.Equal(Today.AddHours(8), dose["PreExecTime"]);
             Assert.Equal(1m, dose["TotDrugQty"]);
-            DataRow fee = Assert.Single(Db.Query("SELECT RecordId, BillingPrice, ItemNo FROM dbo.MedExpandItemCharge").Rows.Cast<DataRow>());
+            DataRow fee = Assert.Single(Db.Query("SELECT RecordId, BillingPrice FROM dbo.MedExpandItemCharge").Rows.Cast<DataRow>());
             Assert.Equal(dose["RecordId"].ToString(), fee["RecordId"].ToString());
             Assert.Equal(2.5m, fee["BillingPrice"]);
             Assert.Equal(Today.AddHours(14), ExpandTime("D1"));
@@ -98,10 +88,9 @@ namespace BRARARIO.Common.Tests
         }
 
         [Fact]
-        public void ExpandInPrnByOrder_PrnDoseNowAndNoneUntilItIsGiven_CxNeedsAQuantity()
+        public void ExpandInPrnByOrder_PrnDoseNowAndNoNewOneUntilItIsGiven()
         {
             Db.Order("P1", 2, "8001", Today.AddHours(7));
-            Db.Order("C1", 2, "9999", Today.AddHours(7));
             DateTime before = DateTime.Now.AddSeconds(-1);
 
             Assert.True(helper.ExpandInPrnByOrder("P1").Success);
@@ -112,13 +101,10 @@ namespace BRARARIO.Common.Tests
             Db.Exec("UPDATE dbo.MedExpanItem SET ExecuteUserId1 = 'N1' WHERE OrderNo = 'P1'");
             helper.ExpandInPrnByOrder("P1");
             Assert.Equal(2, Times("P1").Length);
-
-            helper.ExpandInPrnByOrder("C1");
-            Assert.Empty(Times("C1"));
         }
 
         [Fact]
-        public void ExpandInCxByOrder_OneDoseAtTheGivenTimeWithTheQuantityOnlyWhenOneIsGiven()
+        public void ExpandInCxByOrder_OneDoseAtTheGivenTimeWithTheQuantity_NoneWithoutOne()
         {
             Db.Order("C1", 2, "9999", Today.AddHours(7));
             DateTime at = Today.AddHours(9).AddMinutes(30);
@@ -138,19 +124,21 @@ namespace BRARARIO.Common.Tests
             Piva(1);
             Db.Order("D1", 2, "BID", Today.AddHours(7));
             Db.Order("T1", 2, "BID", Today.AddHours(7), longOrTemp: 2);
+            Db.Order("P1", 2, "8001", Today.AddHours(7));
 
             DateTime cutOff;
             DataTable orders = helper.GetInBatchOrderByWard("Z1", "W01", out cutOff);
             Assert.Equal(Today.AddDays(1).AddHours(14), cutOff);
-            Assert.Equal("D1", Assert.Single(orders.Rows.Cast<DataRow>())["OrderNo"]);
+            Assert.Equal(new object[] { "D1", "P1" }, orders.Rows.Cast<DataRow>().Select(r => r["OrderNo"]).OrderBy(o => o).ToArray());
 
             Assert.True(helper.ExpandInProfileByWard("Z1", "W01", orders, cutOff));
 
             Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) }, Times("D1"));
+            Assert.Equal(new[] { cutOff }, Times("P1"));
             Assert.Equal(cutOff, ExpandTime("D1"));
             Assert.Equal(cutOff, Db.Scalar("SELECT UDDTime FROM dbo.Bed WHERE VisitNo = 'V001'"));
-            Assert.Equal(3, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM dbo.Log_MedExpandDt")));
-            Assert.Equal(2, Db.Scalar("SELECT ExpandType FROM dbo.Log_MedExpandMt"));
+            Assert.Equal(4, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM dbo.Log_MedExpandDt")));
+            Assert.Equal(new object[] { 2, 2 }, Db.Query("SELECT ExpandType FROM dbo.Log_MedExpandMt").Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
         }
 
         [Fact]
@@ -218,16 +206,19 @@ namespace BRARARIO.Common.Tests
         }
 
         [Fact]
-        public void DrugQuantity_AccumulatingDrugDispensesABoxEveryThirdTabletAcrossRuns()
+        public void DrugQuantity_AccumulatedDrugDispensesABoxWhenTheLastIsUsedUpOrExpired()
         {
-            // One box (盒) holds 3 tablets (片); the order takes 1 tablet a dose and dispenses 1 box.
-            Db.Order("Q1", 2, "BID", Today.AddHours(7), itemCode: "I002");
-            Db.Exec("UPDATE dbo.MedItem SET DoseUnit = N'片', TotDrugUnit = N'盒' WHERE OrderNo = 'Q1'");
+            // One box (盒) holds 3 tablets (片); a dose is 1 tablet, a dispense 1 box. I003's box expires 12 hours after dispensing.
+            foreach (string code in new[] { "I002", "I003" })
+            {
+                Db.Order(code, 2, "BID", Today.AddHours(7), itemCode: code);
+                Db.Exec("UPDATE dbo.MedItem SET DoseUnit = N'片', TotDrugUnit = N'盒' WHERE OrderNo = @p0", code);
+                ExpandUntil(code, Today.AddHours(23));
+                ExpandUntil(code, Today.AddDays(1).AddHours(23));
+            }
 
-            ExpandUntil("Q1", Today.AddHours(23));
-            ExpandUntil("Q1", Today.AddDays(1).AddHours(23));
-
-            Assert.Equal(new[] { 1m, 0m, 0m, 1m }, Rows("Q1").Select(r => (decimal)r["TotDrugQty"]).ToArray());
+            Assert.Equal(new[] { 1m, 0m, 0m, 1m }, Rows("I002").Select(r => (decimal)r["TotDrugQty"]).ToArray());
+            Assert.Equal(new[] { 1m, 0m, 1m, 0m }, Rows("I003").Select(r => (decimal)r["TotDrugQty"]).ToArray());
         }
     }
 }
