@@ -1426,6 +1426,7 @@ namespace BRARARIO.Common
         }
         /// <summary>
         /// Unlike SetLog, exceptions from expand propagate to the caller here.
+        /// A success keeps the status the expansion set (1, or 2 for an order it left alone).
         /// </summary>
         public static DataResult SetLogResult(string iOrder, Func<string, LogModel, DataResult> expand)
         {
