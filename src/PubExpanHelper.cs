@@ -1384,12 +1384,12 @@ namespace BRARARIO.Common
         public static bool SetLog(string iOrder, Func<string, LogModel, DataResult> expand)
         {
             // Order-level log (type 1). A thrown exception is logged and returned as false, and no
-            // expansion log row is written for it.
+            // expansion log row is written for it. A success keeps the status the expansion set.
             LogModel model = PubCommon.CreateLogModel(1, "", 1);
             try
             {
                 bool flag = expand(iOrder, model).Success;
-                model.MedExpandMt.ExpandStatus = flag ? 1 : 0;
+                model.MedExpandMt.ExpandStatus = flag ? model.MedExpandMt.ExpandStatus : 0;
                 AddExpandLog(model);
                 return flag;
             }
