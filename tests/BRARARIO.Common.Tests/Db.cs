@@ -112,5 +112,18 @@ namespace BRARARIO.Common.Tests
                 Exec("INSERT INTO dbo.ExpandMedOrderQueue (OrderNo) VALUES (@p0)", orderNo);
             }
         }
+
+        /// <summary>
+        /// Under Mono the first use of System.Web.HttpRuntime (PubExpanHelper.AddExpandLog reads AppDomainAppPath) installs
+        /// the web configuration system, which in the test domain (no entry assembly) finds no connection strings: run
+        /// HttpRuntime's type initializer once here, then put this domain's own configuration system back.
+        /// </summary>
+        static Db()
+        {
+            System.Reflection.FieldInfo field = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            object own = field == null ? null : field.GetValue(null);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", true).TypeHandle);
+            if (own != null) field.SetValue(null, own);
+        }
     }
 }
