@@ -471,7 +471,7 @@ namespace BRARARIO.Common
             if (expandTime.Date == nximeTime.Date)//今天要展开的，重新获取明天的时间计算。
             {
                 nximeTime = nximeTime.AddDays(1);
-                expandTime = PubCommon.GetNextOnLineTime(dbHelper.Query, zone, ward, nximeTime, IOrderType.药品);
+                expandTime = PubCommon.GetNextOnLineTime(dbHelper.Query, zone, ward, nximeTime, IOrderType.诊疗);
             }
 
             DataTable dt = dbHelper.GetBatchOrderByWard(ward, zone, expandTime);
