@@ -72,7 +72,7 @@ namespace BRARARIO.Common.Tests
             Exec("INSERT INTO dbo.SiteParamCtrl (SiteNo, ParamID, ParamValue) VALUES ('0000', @p0, @p1)", id, value);
         }
 
-        /// <summary>A ward's schedule row for an order type (1 treatment, 2 drug), valid from yesterday on.</summary>
+        /// <summary>A ward's schedule row for an order type (IOrderType: 1 drug, 2 treatment), valid from yesterday on.</summary>
         internal static void Schedule(string ward, int orderType, string preExpandHm, string execTime)
         {
             Exec("INSERT INTO dbo.WardExpandSchedule (Zone, Ward, OrderType, PreExpandHm, ExecTime, ProvideDrugTime, StartDate, EndDate) VALUES ('Z1', @p0, @p1, @p2, @p3, @p3, @p4, @p5)",
