@@ -1,6 +1,8 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -110,6 +112,21 @@ namespace BRARARIO.Common.Tests
             if (queue)
             {
                 Exec("INSERT INTO dbo.ExpandMedOrderQueue (OrderNo) VALUES (@p0)", orderNo);
+            }
+        }
+
+        /// <summary>
+        /// Mono only: the first use of System.Web's HttpRuntime (PubExpanHelper.AddExpandLog reads HttpRuntime.AppDomainAppPath)
+        /// puts ASP.NET's configuration system in place of the application's, so App.config's connection strings vanish.
+        /// Lets that happen once here, then puts a fresh application configuration system back (no such method on .NET Framework).
+        /// </summary>
+        static Db()
+        {
+            MethodInfo change = typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            Type client = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+            if (change != null && client != null && System.Web.HttpRuntime.AppDomainAppPath == null)
+            {
+                change.Invoke(null, new[] { Activator.CreateInstance(client, true) });
             }
         }
     }
