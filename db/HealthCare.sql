@@ -156,7 +156,7 @@ GO
 CREATE VIEW dbo.V_In_ExpandDispose AS
 SELECT o.OrderNo, i.ItemNo, i.PairItemNo, i.PairNo, i.SeqNo, i.OrderType, d.DivNo AS DDivNo, d.TimePoint, d.RepeatType, d.RepeatValue,
   i.FirstDayNum, o.VisitNo, ip.MotherVisitNo, v.ChartNo, p.PtName, v.VisitType, ip.Zone, ip.Ward, o.LongOrTempFlag,
-  o.DischargeMedication, i.UsageNo, i.Usage, o.TranTime, ISNULL(i.TreatTime, '2999-12-31') AS TreatTime, o.OrderTime, o.PreExecTime,
+  o.DischargeMedication, i.UsageNo, i.Usage, o.TranTime, ISNULL(i.TreatTime, '9999-12-31') AS TreatTime, o.OrderTime, o.PreExecTime,
   ISNULL(o.ExpandTime, o.PreExecTime) AS ExpandTime, ISNULL(o.CheckTime, o.TranTime) AS CheckTime, o.CheckUser, o.VerifyFlag,
   ISNULL(o.ExecTime, o.PreExecTime) AS ExecTime, o.CreateTime, o.UpdateTime, o.UpdateUser, i.UpdateUser AS ItemUpdateUser,
   o.OrderUser, o.VsDrNo, o.PreExecLoc, o.PreExecLocName, o.PreExecBed, o.MedSummary, o.MedOptions, o.ExecNo, o.ExecLoc,

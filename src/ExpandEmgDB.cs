@@ -258,6 +258,7 @@ namespace BRARARIO.Common
                         return tm;
                     }
                     SetMedItemTimes(drRow, timePointS, endTime, invModel, tm, sendIndex, ref deTime);
+                    sendIndex = 0; //首日展开只执行一次
                     // A time point landing exactly at midnight is moved back one minute. The next
                     // GetTakeDate call uses deTime.Date, so this keeps that date on the day just
                     // expanded rather than the following one.

@@ -1431,7 +1431,7 @@ namespace BRARARIO.Common
         {
             LogModel model = PubCommon.CreateLogModel(1, "", 1);
             DataResult result = expand(iOrder, model);
-            model.MedExpandMt.ExpandStatus = result.Success ? 1 : 0;
+            model.MedExpandMt.ExpandStatus = result.Success ? model.MedExpandMt.ExpandStatus : 0;
             AddExpandLog(model);
             return result;
         }

@@ -24,6 +24,7 @@ namespace BRARARIO.Common.Tests
             Db.Exec("INSERT INTO dbo.Bed (Zone, Ward, BedNo, LocArea, DepartNo, VisitNo) VALUES ('Z1', 'E01', 'E1-01', 'E1', 'D02', 'V004')");
             Db.Exec("INSERT INTO dbo.DrugSet (ItemCode, SaleUnit, IsAddCount, ExpireHour) VALUES ('M001', N'支', 0, 0)");
             Db.Usage("BID", "08:00", "16:00");
+            Db.Exec("INSERT INTO dbo.MedUsageTime (UsageNo, DivNo, TimePoint, RepeatType, RepeatValue) VALUES ('8001', '0', @p0, 'D', '1'), ('9999', '0', @p0, 'D', '1')", new string('0', 288));
             // The ward's drug schedule: expansion at 10:00 on every make day from yesterday on.
             Db.Schedule("E01", 1, "10:00", "09:00");
             for (int d = -1; d <= 3; d++)
@@ -32,9 +33,10 @@ namespace BRARARIO.Common.Tests
             }
         }
 
-        private static void EmgOrder(string orderNo, string usageNo, DateTime start, decimal? price = 2.5m, int longOrTemp = 1)
+        /// <summary>A long-term drug order of V004: drug M001, dose 1, total 1, charged 2.5 a dose.</summary>
+        private static void EmgOrder(string orderNo, string usageNo, DateTime start)
         {
-            Db.Order(orderNo, 2, usageNo, start, longOrTemp, "M001", 1m, 0, price, true, "V004");
+            Db.Order(orderNo, 2, usageNo, start, 1, "M001", 1m, 0, 2.5m, true, "V004");
         }
 
         private static DateTime[] Doses(string orderNo)
@@ -60,13 +62,8 @@ namespace BRARARIO.Common.Tests
             Assert.True(r.Success, r.ErrorMsg);
             DateTime[] doses = { Today.AddDays(-1).AddHours(16), Today.AddHours(8) };
             Assert.Equal(doses, Doses("E1"));
-            DataTable items = Db.Query("SELECT ItemNo, Dose, TotDrugQty, TotDrugUnit, ExecStatus FROM dbo.MedExpanItem WHERE OrderNo = 'E1'");
-            Assert.Equal(2, items.Rows.Count);
-            Assert.All(items.Rows.Cast<DataRow>(), i => Assert.Equal(1m, i["TotDrugQty"]));
-            Assert.Equal("支", items.Rows[0]["TotDrugUnit"]);
-            DataTable fees = Db.Query("SELECT number, BillingPrice, VisitNo FROM dbo.MedExpandItemCharge WHERE ItemNo = 'E1-1'");
-            Assert.Equal(2, fees.Rows.Count);
-            Assert.Equal(2.5m, fees.Rows[0]["BillingPrice"]);
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM dbo.MedExpanItem WHERE OrderNo = 'E1' AND TotDrugQty = 1 AND TotDrugUnit = N'支'"));
+            Assert.Equal(2L, Count("SELECT COUNT(*) FROM dbo.MedExpandItemCharge WHERE ItemNo = 'E1-1' AND BillingPrice = 2.5"));
             Assert.Equal(Today.AddHours(10), Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = 'E1'"));
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM dbo.ExpandMedOrderQueue"));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM dbo.SITask WHERE VisitNo = 'V004' AND OtherNo2 = 'E1-1'"));
@@ -80,6 +77,129 @@ namespace BRARARIO.Common.Tests
             Assert.Equal(doses, Doses("E1"));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM dbo.MedExpandItemCharge"));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM dbo.MedOrderAddons"));
+        }
+
+        [Fact]
+        public void CxByOrder_OneDoseAtTheCallWithTheQuantity_NoneWhileOneIsPending()
+        {
+            EmgOrder("C1", "9999", Today.AddDays(-1).AddHours(12));
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            Assert.True(helper.ExpandEmgDrugCxByOrder("C1", 2m).Success);
+            Assert.True(helper.ExpandEmgDrugCxByOrder("C1", 2m).Success);
+
+            DateTime dose = Assert.Single(Doses("C1"));
+            Assert.InRange(dose, before, DateTime.Now);
+            DataRow item = Db.Query("SELECT ExecQty, TotDrugQty FROM dbo.MedExpanItem WHERE OrderNo = 'C1'").Rows[0];
+            Assert.Equal(new object[] { 2m, 2m }, item.ItemArray);
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM dbo.MedExpandItemCharge WHERE ItemNo = 'C1-1'"));
+            // The Cx call leaves the queue as it is.
+            Assert.Equal(1L, Count("SELECT COUNT(*) FROM dbo.ExpandMedOrderQueue WHERE OrderNo = 'C1'"));
+        }
+
+        [Fact]
+        public void PrnByOrder_ExpandsPrn8001_ButCx9999OnlyWithAQuantity()
+        {
+            EmgOrder("P1", "8001", Today.AddDays(-1).AddHours(12));
+            EmgOrder("C1", "9999", Today.AddDays(-1).AddHours(12));
+
+            Assert.True(helper.ExpandEmgDrugPrnByOrder("P1").Success);
+            Assert.True(helper.ExpandEmgDrugPrnByOrder("C1").Success);
+            Assert.True(helper.ExpandEmgDrugCxByOrder("C1", null).Success);
+
+            Assert.Single(Doses("P1"));
+            Assert.Equal(1m, Db.Scalar("SELECT TotDrugQty FROM dbo.MedExpanItem WHERE OrderNo = 'P1'"));
+            Assert.Empty(Doses("C1"));
+        }
+
+        [Fact]
+        public void WardBatch_ExpandsTheWardsEmergencyOrdersToTomorrowsExpansion_ThenNothingTwice()
+        {
+            // The batch reads the emergency inventory settings (GetIpInv); without them it stops.
+            Db.SiteParam("药品展开_静脉配药房上班时间", "08:00");
+            Db.SiteParam("药品展开_静脉配药房下班时间", "17:00");
+            Db.SiteParam("药品展开_住院非静脉配上班时间配药药房", "INV2");
+            Db.SiteParam("药品展开_静脉配药品延长天数", "1");
+            Db.Exec("INSERT INTO dbo.ApplictionRef (source, OrderType, Application) VALUES (4, 5, 'INV1')");
+            EmgOrder("W1", "BID", Today.AddDays(-1).AddHours(12));
+
+            DateTime expandTime;
+            DataTable orders = helper.GetEmgBatchOrderByWard("Z1", "E01", out expandTime);
+
+            Assert.Equal(Today.AddDays(1).AddHours(10), expandTime);
+            Assert.Equal("W1", Assert.Single(orders.Rows.Cast<DataRow>())["OrderNo"]);
+            Assert.True(helper.ExpandEmgProfileByWard("Z1", "E01", orders, expandTime));
+            DateTime[] doses = { Today.AddDays(-1).AddHours(16), Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) };
+            Assert.Equal(doses, Doses("W1"));
+            Assert.Equal(4L, Count("SELECT COUNT(*) FROM dbo.MedExpandItemCharge WHERE ItemNo = 'W1-1'"));
+            Assert.Equal(expandTime, Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = 'W1'"));
+            Assert.Equal(expandTime, Db.Scalar("SELECT UDDTime FROM dbo.Bed WHERE VisitNo = 'V004'"));
+            DataRow log = Db.Query("SELECT ExpandType, ExpandStatus, DepartNo, ExpandEndTime FROM dbo.Log_MedExpandMt").Rows[0];
+            Assert.Equal(new object[] { 2, 1, "D02", expandTime }, log.ItemArray);
+
+            Assert.Empty(helper.GetEmgBatchOrderByWard("Z1", "E01", out expandTime).Rows);
+            Assert.True(helper.ExpandEmgProfileByWard("Z1", "E01", orders, expandTime));
+            Assert.Equal(doses, Doses("W1"));
+        }
+
+        [Fact]
+        public void CutOff_UnscheduledWardTakesTheSiteDefault_CappedAtTreatTime_NoLaterExpansionFailsTheOrder()
+        {
+            EmgOrder("E1", "BID", Today.AddDays(-1).AddHours(12));
+            EmgOrder("E2", "BID", Today.AddDays(-1).AddHours(12));
+            Db.Exec("UPDATE dbo.MedItem SET TreatTime = @p0 WHERE OrderNo = 'E2'", Today.AddHours(9));
+            Db.Exec("DELETE FROM dbo.UddMakeSchedule WHERE MakeDate > @p0", Today.AddDays(-1));
+            Db.Exec("UPDATE dbo.MedOrder SET OrderTime = @p0, TranTime = @p0 WHERE OrderNo = 'E1'", Today.AddDays(-1).AddHours(11));
+
+            // The last make day is yesterday; its 10:00 is before the order: no cut-off.
+            Assert.False(helper.ExpandEmgDrugProfileByOrder("E1", null).Success);
+            Assert.Equal("首次展开获取截止时间错误", Db.Scalar("SELECT ReMark FROM dbo.Log_MedExpandMt"));
+            Assert.Empty(Doses("E1"));
+
+            // Without a schedule the site's default time of day is taken on today's date.
+            Db.Exec("DELETE FROM dbo.WardExpandSchedule");
+            Db.SiteParam("公用_未设置展开时间的病区默认展开时间", "22:00");
+            Assert.True(helper.ExpandEmgDrugProfileByOrder("E1", null).Success);
+            Assert.True(helper.ExpandEmgDrugProfileByOrder("E2", null).Success);
+            Assert.Equal(new[] { Today.AddDays(-1).AddHours(16), Today.AddHours(8), Today.AddHours(16) }, Doses("E1"));
+            Assert.Equal(new[] { Today.AddDays(-1).AddHours(16), Today.AddHours(8) }, Doses("E2"));
+            Assert.Equal(Today.AddHours(9), Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = 'E2'"));
+        }
+
+        [Fact]
+        public void FirstDayNum_ZeroSkipsTheFirstDay_FewerSkipsItsFirstSlots_MoreAddsDosesFromTheStart()
+        {
+            Db.Usage("TID", "08:00", "12:00", "16:00");
+            EmgOrder("F0", "BID", Today.AddDays(-1).AddHours(7));
+            EmgOrder("F1", "TID", Today.AddDays(-1).AddHours(7));
+            EmgOrder("F2", "BID", Today.AddDays(-1).AddHours(17));
+            Db.Exec("UPDATE dbo.MedItem SET FirstDayNum = CAST(SUBSTRING(OrderNo, 2, 1) AS int)");
+            // Ordered yesterday 12:00 (cut-off today 10:00), to start at 07:00 or 17:00.
+            Db.Exec("UPDATE dbo.MedOrder SET OrderTime = @p0, TranTime = @p0", Today.AddDays(-1).AddHours(12));
+
+            foreach (string o in new[] { "F0", "F1", "F2" })
+            {
+                Assert.True(helper.ExpandEmgDrugProfileByOrder(o, null).Success);
+            }
+
+            DateTime y = Today.AddDays(-1);
+            Assert.Equal(new[] { Today.AddHours(8) }, Doses("F0"));
+            Assert.Equal(new[] { y.AddHours(16), Today.AddHours(8) }, Doses("F1"));
+            Assert.Equal(new[] { y.AddHours(17), y.AddHours(17).AddMinutes(1), Today.AddHours(8) }, Doses("F2"));
+        }
+
+        [Fact]
+        public void OrderMissingFromTheEmergencyView_IsTakenOffTheQueueAndLoggedWithStatus2()
+        {
+            // Inpatient V001 (visit type 05): not in V_Emg_ExpandDrug.
+            Db.Order("I1", 2, "BID", Today.AddDays(-1).AddHours(12), itemCode: "M001");
+
+            Assert.True(helper.ExpandEmgDrugProfileByOrder("I1", null).Success);
+
+            Assert.Empty(Doses("I1"));
+            Assert.Equal(0L, Count("SELECT COUNT(*) FROM dbo.ExpandMedOrderQueue"));
+            DataRow log = Db.Query("SELECT ReMark, ExpandStatus FROM dbo.Log_MedExpandMt").Rows[0];
+            Assert.Equal(new object[] { "查找数据失败", 2 }, log.ItemArray);
         }
     }
 }
