@@ -1,6 +1,6 @@
 // Stand-in for Microsoft SQL Server, used only here: translates the T-SQL subset that this project sends
-// (and that db/*.sql uses) into PostgreSQL at token level. It is not a parser; see the notes in
-// /work/notes/standin.md for the subset it covers.
+// (and that db/*.sql uses) into PostgreSQL at token level. It is not a parser: it covers the constructs of
+// that subset only.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
