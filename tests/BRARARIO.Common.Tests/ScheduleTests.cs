@@ -74,6 +74,22 @@ namespace BRARARIO.Common.Tests
         }
 
         [Fact]
+        public void GetExpandTime_NextPointOnAMakeDayOfTheWard_ElseTheSiteDefault()
+        {
+            DateTime noon = DateTime.Today.AddHours(12);
+            Db.Exec("INSERT INTO dbo.UddMakeSchedule (Zone, MakeDate, IsMake) VALUES ('Z1', @p0, 1), ('Z1', @p1, 0), ('Z1', @p2, 1)",
+                    DateTime.Today, DateTime.Today.AddDays(1), DateTime.Today.AddDays(2));
+            Db.Schedule("W01", (int)IOrderType.药品, "10:00", "09:00");
+            Db.SiteParam("公用_未设置展开时间的病区默认展开时间", "22:00");
+            ExpandDB db = new ExpandDisposeDB();
+
+            // Today's 10:00 has passed and tomorrow is no make day.
+            Assert.Equal(DateTime.Today.AddDays(2).AddHours(10), helper.GetExpandTime("Z1", "W01", db, noon, IOrderType.药品));
+            Assert.Equal(DateTime.Today.AddHours(22), helper.GetExpandTime("Z1", "W01", db, noon, IOrderType.诊疗));
+            Assert.Equal(DateTime.Today.AddDays(1).AddHours(22), helper.GetExpandTime("Z1", "W01", db, DateTime.Today.AddHours(23), IOrderType.诊疗));
+        }
+
+        [Fact]
         public void GetSitePare_MissingKeyGivesEmptyString()
         {
             Db.SiteParam("公用_展开记录是否需要核对", "0");
