@@ -45,24 +45,9 @@ namespace BRARARIO.Common.Tests
                               WHERE o.OrderNo = @p0 ORDER BY o.PreExecTime", orderNo);
         }
 
-        private static DateTime[] Times(string orderNo)
-        {
-            return Doses(orderNo).Rows.Cast<DataRow>().Select(r => (DateTime)r["PreExecTime"]).ToArray();
-        }
-
         private static int Count(string table)
         {
             return Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM dbo." + table));
-        }
-
-        /// <summary>Site parameters and the pharmacy row that PubCommon.GetIpInv needs (the ward batch reads ExtendDay).</summary>
-        private static void Pharmacy()
-        {
-            Db.SiteParam("药品展开_静脉配药房上班时间", "08:00");
-            Db.SiteParam("药品展开_静脉配药房下班时间", "17:00");
-            Db.SiteParam("药品展开_住院非静脉配上班时间配药药房", "P2");
-            Db.SiteParam("药品展开_静脉配药品延长天数", "1");
-            Db.Exec("INSERT INTO dbo.ApplictionRef (source, OrderType, Application) VALUES (4, 5, 'P1')");
         }
 
         [Fact]
@@ -77,8 +62,8 @@ namespace BRARARIO.Common.Tests
             // Cut-off: the ward's first schedule point after the start, today 10:00, so today's 20:00 dose waits.
             Assert.True(result.Success, result.ErrorMsg);
             DateTime[] expected = { D.AddDays(-1).AddHours(8), D.AddDays(-1).AddHours(20), D.AddHours(8) };
-            Assert.Equal(expected, Times("C1"));
-            Assert.Equal(expected, Times("C2"));
+            Assert.Equal(expected, Db.DoseTimes("C1"));
+            Assert.Equal(expected, Db.DoseTimes("C2"));
             Assert.Equal(new object[] { 1m, 1m, 1m }, Doses("C2").Rows.Cast<DataRow>().Select(r => r["TotDrugQty"]).ToArray());
             DataTable charges = Db.Query("SELECT ItemNo, FeeItemCode, number, StandardPrice FROM dbo.MedExpandItemCharge");
             Assert.Equal(3, charges.Rows.Count);
@@ -118,7 +103,7 @@ namespace BRARARIO.Common.Tests
             DateTime before = DateTime.Now.AddSeconds(-1);
 
             Assert.True(helper.ExpandInChemoPrnByOrder("X1").Success);
-            Assert.Empty(Times("X1"));
+            Assert.Empty(Db.DoseTimes("X1"));
             Assert.True(helper.ExpandInChemoCxByOrder("X1", 2m).Success);
             DataRow cx = Doses("X1").Rows.Cast<DataRow>().Single();
             Assert.Equal(2m, cx["TotDrugQty"]);
@@ -127,17 +112,17 @@ namespace BRARARIO.Common.Tests
 
             Assert.True(helper.ExpandInChemoPrnByOrder("P1").Success);
             Assert.True(helper.ExpandInChemoPrnByOrder("P1").Success);
-            Assert.Single(Times("P1"));
+            Assert.Single(Db.DoseTimes("P1"));
             Db.Exec("UPDATE dbo.MedExpanItem SET ExecuteUserId1 = 'N1' WHERE OrderNo = 'P1'");
             Assert.True(helper.ExpandInChemoPrnByOrder("P1").Success);
-            Assert.Equal(2, Times("P1").Length);
+            Assert.Equal(2, Db.DoseTimes("P1").Length);
         }
 
         [Fact]
         public void WardBatch_PicksTheChemoGroupAndExpandsItUpToTomorrowsSchedulePoint()
         {
             WardSchedule(0, 1, 2);
-            Pharmacy();
+            Db.Pharmacy("08:00", 1);
             ChemoGroup(D.AddHours(7));
             Db.Order("N1", 2, "BID", D.AddHours(7));
 
@@ -149,9 +134,9 @@ namespace BRARARIO.Common.Tests
             Assert.True(helper.ExpandInChemoProfileByWard("Z1", "W01", orders, cutOff));
 
             DateTime[] expected = { D.AddHours(8), D.AddHours(20), D.AddDays(1).AddHours(8) };
-            Assert.Equal(expected, Times("C1"));
-            Assert.Equal(expected, Times("C2"));
-            Assert.Empty(Times("N1"));
+            Assert.Equal(expected, Db.DoseTimes("C1"));
+            Assert.Equal(expected, Db.DoseTimes("C2"));
+            Assert.Empty(Db.DoseTimes("N1"));
             Assert.Equal(3, Count("MedExpandItemCharge"));
             Assert.Equal(cutOff, Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = 'C2'"));
             Assert.Equal(cutOff, Db.Scalar("SELECT UDDTime FROM dbo.Bed WHERE VisitNo = 'V001'"));
@@ -175,8 +160,8 @@ namespace BRARARIO.Common.Tests
             Assert.True(helper.ExpandInChemoProfileByOrder("F0", null).Success);
 
             // Two first-day doses: one at the start itself, then the day's 20:00.
-            Assert.Equal(new[] { start, D.AddDays(-1).AddHours(20), D.AddHours(8) }, Times("F2"));
-            Assert.Equal(new[] { D.AddHours(8) }, Times("F0"));
+            Assert.Equal(new[] { start, D.AddDays(-1).AddHours(20), D.AddHours(8) }, Db.DoseTimes("F2"));
+            Assert.Equal(new[] { D.AddHours(8) }, Db.DoseTimes("F0"));
         }
 
         [Fact]
@@ -195,8 +180,8 @@ namespace BRARARIO.Common.Tests
             Assert.True(helper.ExpandInChemoProfileByOrder("R2", null).Success);
             Assert.True(helper.ExpandInChemoProfileByOrder("RW", null).Success);
 
-            Assert.Equal(new[] { D.AddDays(-3).AddHours(8), D.AddDays(-1).AddHours(8) }, Times("R2"));
-            Assert.Equal(new[] { yesterday.AddHours(8) }, Times("RW"));
+            Assert.Equal(new[] { D.AddDays(-3).AddHours(8), D.AddDays(-1).AddHours(8) }, Db.DoseTimes("R2"));
+            Assert.Equal(new[] { yesterday.AddHours(8) }, Db.DoseTimes("RW"));
         }
     }
 }

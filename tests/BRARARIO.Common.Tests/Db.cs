@@ -91,6 +91,26 @@ namespace BRARARIO.Common.Tests
         }
 
         /// <summary>
+        /// The intravenous-mixing pharmacy P1 that PubCommon.GetIpInv reads: its opening hour (it closes at 17:00), the other
+        /// pharmacy P2, and the days its drugs' cut-off is extended by. Drug ward batches need it.
+        /// </summary>
+        internal static void Pharmacy(string opens, int extendDay)
+        {
+            SiteParam("药品展开_静脉配药房上班时间", opens);
+            SiteParam("药品展开_静脉配药房下班时间", "17:00");
+            SiteParam("药品展开_住院非静脉配上班时间配药药房", "P2");
+            SiteParam("药品展开_静脉配药品延长天数", extendDay.ToString());
+            Exec("INSERT INTO dbo.ApplictionRef (source, OrderType, Application) VALUES (4, 5, 'P1')");
+        }
+
+        /// <summary>The dose times (MedExpanOrder.PreExecTime) written for an order, in time order.</summary>
+        internal static DateTime[] DoseTimes(string orderNo)
+        {
+            return Query("SELECT PreExecTime FROM dbo.MedExpanOrder WHERE OrderNo = @p0 ORDER BY PreExecTime", orderNo)
+                   .Rows.Cast<DataRow>().Select(r => (DateTime)r[0]).ToArray();
+        }
+
+        /// <summary>
         /// One order of patient V001 with one item (ItemNo = OrderNo + "-1"); orderType 1 treatment, 2 drug;
         /// longOrTemp 1 long-term, 2 temporary. Queued for online expansion when queue is true.
         /// </summary>

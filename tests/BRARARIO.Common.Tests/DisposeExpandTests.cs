@@ -47,11 +47,6 @@ namespace BRARARIO.Common.Tests
                               WHERE o.OrderNo = @p0 ORDER BY o.PreExecTime", orderNo).Rows.Cast<DataRow>().ToArray();
         }
 
-        private static DateTime[] Times(string orderNo)
-        {
-            return Doses(orderNo).Select(r => (DateTime)r["PreExecTime"]).ToArray();
-        }
-
         /// <summary>The first column of every row.</summary>
         private static object[] Column(string sql, params object[] values)
         {
@@ -72,7 +67,7 @@ namespace BRARARIO.Common.Tests
 
             Assert.True(helper.ExpandDisposeProfileByOrder("T1").Success);
 
-            Assert.Equal(new[] { At(8), At(16) }, Times("T1"));
+            Assert.Equal(new[] { At(8), At(16) }, Db.DoseTimes("T1"));
             Assert.Equal(new object[] { 5m, 5m }, Column("SELECT BillingPrice FROM dbo.MedExpandItemCharge WHERE ItemNo = 'T1-1'"));
             Assert.Equal(At(20), ExpandTime("T1"));
             Assert.Equal("12", Db.Scalar("SELECT TreatStatus FROM dbo.MedItem WHERE OrderNo = @p0", "T1"));
@@ -125,7 +120,7 @@ namespace BRARARIO.Common.Tests
             Assert.True(helper.ExpandDisposePrnByOrder("R1").Success);
             Assert.True(helper.ExpandDisposePrnByOrder("C1").Success);
 
-            DateTime at = Assert.Single(Times("R1"));
+            DateTime at = Assert.Single(Db.DoseTimes("R1"));
             Assert.InRange(at, before, DateTime.Now.AddSeconds(1));
             Assert.Empty(Doses("C1"));
             Assert.Equal(2, Queue().Length);
@@ -146,7 +141,7 @@ namespace BRARARIO.Common.Tests
 
             Assert.True(helper.ExpandDisposeProfileByWard("Z1", "W01", orders, cutOff));
 
-            Assert.Equal(new[] { 32, 40, 56, 64, 80, 88 }.Select(h => At(h)), Times("T1"));
+            Assert.Equal(new[] { 32, 40, 56, 64, 80, 88 }.Select(h => At(h)), Db.DoseTimes("T1"));
             Assert.Equal(cutOff, ExpandTime("T1"));
             Assert.Equal(cutOff, Db.Scalar("SELECT UDDTime FROM dbo.Bed WHERE VisitNo = @p0", "V001"));
             DataRow log = Assert.Single(Db.Query("SELECT * FROM dbo.Log_MedExpandMt").Rows.Cast<DataRow>());
@@ -165,9 +160,9 @@ namespace BRARARIO.Common.Tests
             helper.ExpandDisposeProfileByOrder("T1");
             helper.ExpandDisposeProfileByOrder("T2");
 
-            Assert.Equal(new[] { 8, 16, 32, 40, 56, 64 }.Select(h => At(h)), Times("T1"));
+            Assert.Equal(new[] { 8, 16, 32, 40, 56, 64 }.Select(h => At(h)), Db.DoseTimes("T1"));
             Assert.Equal(DateTime.Today.AddHours(22), ExpandTime("T1"));
-            Assert.Equal(new[] { At(8), At(16), At(32) }, Times("T2"));
+            Assert.Equal(new[] { At(8), At(16), At(32) }, Db.DoseTimes("T2"));
         }
 
         [Fact]
@@ -182,9 +177,9 @@ namespace BRARARIO.Common.Tests
                 Assert.True(helper.ExpandDisposeProfileByOrder("F" + n).Success);
             }
 
-            Assert.Empty(Times("F0"));
-            Assert.Equal(new[] { At(16) }, Times("F1"));
-            Assert.Equal(new[] { At(10), At(12), At(16) }, Times("F3"));
+            Assert.Empty(Db.DoseTimes("F0"));
+            Assert.Equal(new[] { At(16) }, Db.DoseTimes("F1"));
+            Assert.Equal(new[] { At(10), At(12), At(16) }, Db.DoseTimes("F3"));
         }
 
         [Fact]
@@ -207,7 +202,7 @@ namespace BRARARIO.Common.Tests
                 Assert.Equal(new object[] { At(7), 1m, "支" }, new[] { dose["PreExecTime"], dose["TotDrugQty"], dose["TotDrugUnit"] });
                 Assert.Equal(At(7), ExpandTime(o));
             }
-            Assert.Equal(new[] { At(8), At(16) }, Times("L1"));
+            Assert.Equal(new[] { At(8), At(16) }, Db.DoseTimes("L1"));
             Assert.Empty(Queue());
         }
 
@@ -224,7 +219,7 @@ namespace BRARARIO.Common.Tests
             DateTime cutOff;
             Assert.True(helper.ExpandDisposeProfileByWard("Z1", "W01", helper.GetDisposeBatchOrderByWard("Z1", "W01", out cutOff), At(20)));
 
-            Assert.Equal(new[] { At(8), At(16) }, Times("T1"));
+            Assert.Equal(new[] { At(8), At(16) }, Db.DoseTimes("T1"));
             Assert.Equal(2L, Db.Scalar("SELECT COUNT(*) FROM dbo.SITask WHERE VisitNo = @p0", "V001"));
         }
 

@@ -39,12 +39,6 @@ namespace BRARARIO.Common.Tests
             Db.Order(orderNo, 2, usageNo, start, 1, "M001", 1m, 0, 2.5m, true, "V004");
         }
 
-        private static DateTime[] Doses(string orderNo)
-        {
-            return Db.Query("SELECT PreExecTime FROM dbo.MedExpanOrder WHERE OrderNo = @p0 ORDER BY PreExecTime", orderNo)
-                     .Rows.Cast<DataRow>().Select(r => (DateTime)r[0]).ToArray();
-        }
-
         private static long Count(string sql, params object[] values)
         {
             return Convert.ToInt64(Db.Scalar(sql, values));
@@ -61,7 +55,7 @@ namespace BRARARIO.Common.Tests
             // Ordered yesterday 12:00; the ward's next expansion (today 10:00) is the cut-off: yesterday 16:00 and today 08:00.
             Assert.True(r.Success, r.ErrorMsg);
             DateTime[] doses = { Today.AddDays(-1).AddHours(16), Today.AddHours(8) };
-            Assert.Equal(doses, Doses("E1"));
+            Assert.Equal(doses, Db.DoseTimes("E1"));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM dbo.MedExpanItem WHERE OrderNo = 'E1' AND TotDrugQty = 1 AND TotDrugUnit = N'支'"));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM dbo.MedExpandItemCharge WHERE ItemNo = 'E1-1' AND BillingPrice = 2.5"));
             Assert.Equal(Today.AddHours(10), Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = 'E1'"));
@@ -74,7 +68,7 @@ namespace BRARARIO.Common.Tests
 
             // Again up to the same cut-off: nothing new, one special-item row still.
             Assert.True(helper.ExpandEmgDrugProfileByOrder("E1", null).Success);
-            Assert.Equal(doses, Doses("E1"));
+            Assert.Equal(doses, Db.DoseTimes("E1"));
             Assert.Equal(2L, Count("SELECT COUNT(*) FROM dbo.MedExpandItemCharge"));
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM dbo.MedOrderAddons"));
         }
@@ -88,7 +82,7 @@ namespace BRARARIO.Common.Tests
             Assert.True(helper.ExpandEmgDrugCxByOrder("C1", 2m).Success);
             Assert.True(helper.ExpandEmgDrugCxByOrder("C1", 2m).Success);
 
-            DateTime dose = Assert.Single(Doses("C1"));
+            DateTime dose = Assert.Single(Db.DoseTimes("C1"));
             Assert.InRange(dose, before, DateTime.Now);
             DataRow item = Db.Query("SELECT ExecQty, TotDrugQty FROM dbo.MedExpanItem WHERE OrderNo = 'C1'").Rows[0];
             Assert.Equal(new object[] { 2m, 2m }, item.ItemArray);
@@ -107,20 +101,16 @@ namespace BRARARIO.Common.Tests
             Assert.True(helper.ExpandEmgDrugPrnByOrder("C1").Success);
             Assert.True(helper.ExpandEmgDrugCxByOrder("C1", null).Success);
 
-            Assert.Single(Doses("P1"));
+            Assert.Single(Db.DoseTimes("P1"));
             Assert.Equal(1m, Db.Scalar("SELECT TotDrugQty FROM dbo.MedExpanItem WHERE OrderNo = 'P1'"));
-            Assert.Empty(Doses("C1"));
+            Assert.Empty(Db.DoseTimes("C1"));
         }
 
         [Fact]
         public void WardBatch_ExpandsTheWardsEmergencyOrdersToTomorrowsExpansion_ThenNothingTwice()
         {
             // The batch reads the emergency inventory settings (GetIpInv); without them it stops.
-            Db.SiteParam("药品展开_静脉配药房上班时间", "08:00");
-            Db.SiteParam("药品展开_静脉配药房下班时间", "17:00");
-            Db.SiteParam("药品展开_住院非静脉配上班时间配药药房", "INV2");
-            Db.SiteParam("药品展开_静脉配药品延长天数", "1");
-            Db.Exec("INSERT INTO dbo.ApplictionRef (source, OrderType, Application) VALUES (4, 5, 'INV1')");
+            Db.Pharmacy("08:00", 1);
             EmgOrder("W1", "BID", Today.AddDays(-1).AddHours(12));
 
             DateTime expandTime;
@@ -130,7 +120,7 @@ namespace BRARARIO.Common.Tests
             Assert.Equal("W1", Assert.Single(orders.Rows.Cast<DataRow>())["OrderNo"]);
             Assert.True(helper.ExpandEmgProfileByWard("Z1", "E01", orders, expandTime));
             DateTime[] doses = { Today.AddDays(-1).AddHours(16), Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) };
-            Assert.Equal(doses, Doses("W1"));
+            Assert.Equal(doses, Db.DoseTimes("W1"));
             Assert.Equal(4L, Count("SELECT COUNT(*) FROM dbo.MedExpandItemCharge WHERE ItemNo = 'W1-1'"));
             Assert.Equal(expandTime, Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = 'W1'"));
             Assert.Equal(expandTime, Db.Scalar("SELECT UDDTime FROM dbo.Bed WHERE VisitNo = 'V004'"));
@@ -139,7 +129,7 @@ namespace BRARARIO.Common.Tests
 
             Assert.Empty(helper.GetEmgBatchOrderByWard("Z1", "E01", out expandTime).Rows);
             Assert.True(helper.ExpandEmgProfileByWard("Z1", "E01", orders, expandTime));
-            Assert.Equal(doses, Doses("W1"));
+            Assert.Equal(doses, Db.DoseTimes("W1"));
         }
 
         [Fact]
@@ -154,15 +144,15 @@ namespace BRARARIO.Common.Tests
             // The last make day is yesterday; its 10:00 is before the order: no cut-off.
             Assert.False(helper.ExpandEmgDrugProfileByOrder("E1", null).Success);
             Assert.Equal("首次展开获取截止时间错误", Db.Scalar("SELECT ReMark FROM dbo.Log_MedExpandMt"));
-            Assert.Empty(Doses("E1"));
+            Assert.Empty(Db.DoseTimes("E1"));
 
             // Without a schedule the site's default time of day is taken on today's date.
             Db.Exec("DELETE FROM dbo.WardExpandSchedule");
             Db.SiteParam("公用_未设置展开时间的病区默认展开时间", "22:00");
             Assert.True(helper.ExpandEmgDrugProfileByOrder("E1", null).Success);
             Assert.True(helper.ExpandEmgDrugProfileByOrder("E2", null).Success);
-            Assert.Equal(new[] { Today.AddDays(-1).AddHours(16), Today.AddHours(8), Today.AddHours(16) }, Doses("E1"));
-            Assert.Equal(new[] { Today.AddDays(-1).AddHours(16), Today.AddHours(8) }, Doses("E2"));
+            Assert.Equal(new[] { Today.AddDays(-1).AddHours(16), Today.AddHours(8), Today.AddHours(16) }, Db.DoseTimes("E1"));
+            Assert.Equal(new[] { Today.AddDays(-1).AddHours(16), Today.AddHours(8) }, Db.DoseTimes("E2"));
             Assert.Equal(Today.AddHours(9), Db.Scalar("SELECT ExpandTime FROM dbo.MedOrder WHERE OrderNo = 'E2'"));
         }
 
@@ -183,9 +173,9 @@ namespace BRARARIO.Common.Tests
             }
 
             DateTime y = Today.AddDays(-1);
-            Assert.Equal(new[] { Today.AddHours(8) }, Doses("F0"));
-            Assert.Equal(new[] { y.AddHours(16), Today.AddHours(8) }, Doses("F1"));
-            Assert.Equal(new[] { y.AddHours(17), y.AddHours(17).AddMinutes(1), Today.AddHours(8) }, Doses("F2"));
+            Assert.Equal(new[] { Today.AddHours(8) }, Db.DoseTimes("F0"));
+            Assert.Equal(new[] { y.AddHours(16), Today.AddHours(8) }, Db.DoseTimes("F1"));
+            Assert.Equal(new[] { y.AddHours(17), y.AddHours(17).AddMinutes(1), Today.AddHours(8) }, Db.DoseTimes("F2"));
         }
 
         [Fact]
@@ -196,7 +186,7 @@ namespace BRARARIO.Common.Tests
 
             Assert.True(helper.ExpandEmgDrugProfileByOrder("I1", null).Success);
 
-            Assert.Empty(Doses("I1"));
+            Assert.Empty(Db.DoseTimes("I1"));
             Assert.Equal(0L, Count("SELECT COUNT(*) FROM dbo.ExpandMedOrderQueue"));
             DataRow log = Db.Query("SELECT ReMark, ExpandStatus FROM dbo.Log_MedExpandMt").Rows[0];
             Assert.Equal(new object[] { "查找数据失败", 2 }, log.ItemArray);

@@ -25,9 +25,6 @@ namespace BRARARIO.Common.Tests
                     ('I002', N'盒', N'片', 3, 1, 0), ('I003', N'盒', N'片', 3, 1, 12)");
         }
 
-        /// <summary>The dose times written for an order, in time order.</summary>
-        private static DateTime[] Times(string orderNo) => Rows(orderNo).Select(r => (DateTime)r["PreExecTime"]).ToArray();
-
         private static DataRow[] Rows(string orderNo) => Db.Query(@"SELECT o.RecordId, o.PreExecTime, i.TotDrugQty, i.InvNo FROM dbo.MedExpanOrder o
             JOIN dbo.MedExpanItem i ON i.RecordId = o.RecordId WHERE o.OrderNo = @p0 ORDER BY o.PreExecTime", orderNo).Rows.Cast<DataRow>().ToArray();
 
@@ -36,16 +33,6 @@ namespace BRARARIO.Common.Tests
         /// <summary>Expands with an explicit cut-off (nowExpandTime), as the nurse's station does.</summary>
         private DataResult ExpandUntil(string orderNo, DateTime cutOff) =>
             helper.ExpandInProfileByOrder(orderNo, true, cutOff, 0m, "8188", null, null, null, null, null);
-
-        /// <summary>The intravenous mixing (PIVA) pharmacy: works 09:00-17:00, other pharmacy P2, cut-off extended by extendDay days.</summary>
-        private static void Piva(int extendDay)
-        {
-            Db.SiteParam("药品展开_静脉配药房上班时间", "09:00");
-            Db.SiteParam("药品展开_静脉配药房下班时间", "17:00");
-            Db.SiteParam("药品展开_住院非静脉配上班时间配药药房", "P2");
-            Db.SiteParam("药品展开_静脉配药品延长天数", extendDay.ToString());
-            Db.Exec("INSERT INTO dbo.ApplictionRef (source, OrderType, Application) VALUES (4, 5, 'P1')");
-        }
 
         [Fact]
         public void ExpandInProfileByOrder_DosesUpToTheWardCutOffWithChargeTaskAddonAndLog()
@@ -95,12 +82,12 @@ namespace BRARARIO.Common.Tests
 
             Assert.True(helper.ExpandInPrnByOrder("P1").Success);
             Assert.True(helper.ExpandInPrnByOrder("P1").Success);
-            DateTime prn = Assert.Single(Times("P1"));
+            DateTime prn = Assert.Single(Db.DoseTimes("P1"));
             Assert.InRange(prn, before, DateTime.Now);
 
             Db.Exec("UPDATE dbo.MedExpanItem SET ExecuteUserId1 = 'N1' WHERE OrderNo = 'P1'");
             helper.ExpandInPrnByOrder("P1");
-            Assert.Equal(2, Times("P1").Length);
+            Assert.Equal(2, Db.DoseTimes("P1").Length);
         }
 
         [Fact]
@@ -110,7 +97,7 @@ namespace BRARARIO.Common.Tests
             DateTime at = Today.AddHours(9).AddMinutes(30);
 
             helper.ExpandInCxByOrder("C1", null, "8188", at);
-            Assert.Empty(Times("C1"));
+            Assert.Empty(Db.DoseTimes("C1"));
 
             Assert.True(helper.ExpandInCxByOrder("C1", 3m, "8188", at).Success);
             DataRow dose = Assert.Single(Rows("C1"));
@@ -121,7 +108,7 @@ namespace BRARARIO.Common.Tests
         [Fact]
         public void ExpandInProfileByWard_ExpandsTheWardsLongTermOrdersUpToTheNextDrugTime()
         {
-            Piva(1);
+            Db.Pharmacy("09:00", 1);
             Db.Order("D1", 2, "BID", Today.AddHours(7));
             Db.Order("T1", 2, "BID", Today.AddHours(7), longOrTemp: 2);
             Db.Order("P1", 2, "8001", Today.AddHours(7));
@@ -133,8 +120,8 @@ namespace BRARARIO.Common.Tests
 
             Assert.True(helper.ExpandInProfileByWard("Z1", "W01", orders, cutOff));
 
-            Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) }, Times("D1"));
-            Assert.Equal(new[] { cutOff }, Times("P1"));
+            Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) }, Db.DoseTimes("D1"));
+            Assert.Equal(new[] { cutOff }, Db.DoseTimes("P1"));
             Assert.Equal(cutOff, ExpandTime("D1"));
             Assert.Equal(cutOff, Db.Scalar("SELECT UDDTime FROM dbo.Bed WHERE VisitNo = 'V001'"));
             Assert.Equal(4, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM dbo.Log_MedExpandDt")));
@@ -144,7 +131,7 @@ namespace BRARARIO.Common.Tests
         [Fact]
         public void CutOff_WardScheduleForPlainDrugs_PivaDrugsExtendedByTheExtensionDaysWithBottleChange()
         {
-            Piva(2);
+            Db.Pharmacy("09:00", 2);
             Db.Order("D1", 2, "BID", Today.AddHours(7));
             Db.Order("V1", 2, "BID", Today.AddHours(7));
             Db.Exec("UPDATE dbo.MedItem SET PIVAType = 1, InvNo = 'P1' WHERE OrderNo = 'V1'");
@@ -152,9 +139,9 @@ namespace BRARARIO.Common.Tests
             helper.ExpandInProfileByOrder("D1");
             helper.ExpandInProfileByOrder("V1");
 
-            Assert.Equal(new[] { Today.AddHours(8) }, Times("D1"));
+            Assert.Equal(new[] { Today.AddHours(8) }, Db.DoseTimes("D1"));
             Assert.Equal(Today.AddHours(14), ExpandTime("D1"));
-            Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8), Today.AddDays(1).AddHours(16) }, Times("V1"));
+            Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8), Today.AddDays(1).AddHours(16) }, Db.DoseTimes("V1"));
             Assert.Equal(Today.AddDays(1).AddHours(23).AddMinutes(59).AddSeconds(59), ExpandTime("V1"));
             // Before the mixing pharmacy opens on the first day the dose goes to the other pharmacy.
             Assert.Equal(new object[] { "P2", "P1", "P1", "P1" }, Rows("V1").Select(r => r["InvNo"]).ToArray());
@@ -170,9 +157,9 @@ namespace BRARARIO.Common.Tests
                 Assert.True(ExpandUntil("F" + n, Today.AddHours(23)).Success);
             }
 
-            Assert.Empty(Times("F0"));
-            Assert.Equal(new[] { Today.AddHours(16) }, Times("F1"));
-            Assert.Equal(new[] { Today.AddHours(10), Today.AddHours(10).AddMinutes(1), Today.AddHours(16) }, Times("F3"));
+            Assert.Empty(Db.DoseTimes("F0"));
+            Assert.Equal(new[] { Today.AddHours(16) }, Db.DoseTimes("F1"));
+            Assert.Equal(new[] { Today.AddHours(10), Today.AddHours(10).AddMinutes(1), Today.AddHours(16) }, Db.DoseTimes("F3"));
         }
 
         [Fact]
@@ -184,9 +171,9 @@ namespace BRARARIO.Common.Tests
             helper.ExpandInProfileByOrder("T1");
             helper.ExpandInProfileByOrder("L1");
 
-            Assert.Equal(new[] { Today.AddHours(7) }, Times("T1"));
+            Assert.Equal(new[] { Today.AddHours(7) }, Db.DoseTimes("T1"));
             Assert.Equal(Today.AddHours(7), ExpandTime("T1"));
-            Assert.Equal(new[] { Today.AddHours(8) }, Times("L1"));
+            Assert.Equal(new[] { Today.AddHours(8) }, Db.DoseTimes("L1"));
         }
 
         [Fact]
@@ -196,12 +183,12 @@ namespace BRARARIO.Common.Tests
 
             helper.ExpandInProfileByOrder("D1");
             helper.ExpandInProfileByOrder("D1");
-            Assert.Equal(new[] { Today.AddHours(8) }, Times("D1"));
+            Assert.Equal(new[] { Today.AddHours(8) }, Db.DoseTimes("D1"));
 
             // An end time of 15:00 today asks for the next drug time after it: 14:00 tomorrow.
             helper.ExpandInProfileByOrder("D1", null, (DateTime?)Today.AddHours(15));
             helper.ExpandInProfileByOrder("D1", null, (DateTime?)Today.AddHours(15));
-            Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) }, Times("D1"));
+            Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) }, Db.DoseTimes("D1"));
             Assert.Equal(Today.AddDays(1).AddHours(14), ExpandTime("D1"));
         }
 
