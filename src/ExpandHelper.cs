@@ -1577,6 +1577,10 @@ namespace BRARARIO.Common
                         result = dbHelper.ExpandLongOrderProfile(current, endTime, ipModel, nullExecQty, updateUser, log, bFirstTime: false, tm : tm);
                     }
                     log.MedExpandMt.ReMark += result.ErrorMsg;
+                    if (!result.Success)
+                    {
+                        return false;
+                    }
 
                     if (!PubExpanHelper.UpdateExpandTime(dbHelper.Query, current, endTime))
                     {

@@ -291,6 +291,7 @@ namespace BRARARIO.Common
                         }
                         //科室医嘱
                         SetMedItemTimes(drRow, timeArr, endTime, invModel, tm, firstIntNum, ref nextExecTime);
+                        firstIntNum = 0; //首日展开只执行一次
 
                         // A time of exactly midnight is pulled back one minute, so 2024-05-02
                         // 00:00 becomes 2024-05-01 23:59 and the next GetTakeDate call starts from

@@ -148,20 +148,25 @@ namespace BRARARIO.Common.Tests
         }
 
         [Fact]
-        public void FirstDayNum_AddsDosesFromTheStartOrSkipsTheFirstDay()
+        public void FirstDayNum_AddsDosesFromTheStartOrSkipsTheFirstDay_FewerSkipsOnlyTheFirstDaysSlots()
         {
             WardSchedule(0);
             DateTime start = D.AddDays(-1).AddHours(15);
             Db.Order("F2", 2, "BID", start, isChemo: 1);
             Db.Order("F0", 2, "BID", start, isChemo: 1);
-            Db.Exec("UPDATE dbo.MedItem SET FirstDayNum = CASE OrderNo WHEN 'F2' THEN 2 ELSE 0 END");
+            Db.Order("F1", 2, "BID", D.AddDays(-1).AddHours(7), isChemo: 1);
+            Db.Exec("UPDATE dbo.MedItem SET FirstDayNum = CAST(SUBSTRING(OrderNo, 2, 1) AS int)");
 
-            Assert.True(helper.ExpandInChemoProfileByOrder("F2", null).Success);
-            Assert.True(helper.ExpandInChemoProfileByOrder("F0", null).Success);
+            foreach (string o in new[] { "F2", "F0", "F1" })
+            {
+                Assert.True(helper.ExpandInChemoProfileByOrder(o, null).Success);
+            }
 
             // Two first-day doses: one at the start itself, then the day's 20:00.
             Assert.Equal(new[] { start, D.AddDays(-1).AddHours(20), D.AddHours(8) }, Db.DoseTimes("F2"));
             Assert.Equal(new[] { D.AddHours(8) }, Db.DoseTimes("F0"));
+            // One first-day dose where two are due: the first day's 08:00 is skipped, the next day's is not.
+            Assert.Equal(new[] { D.AddDays(-1).AddHours(20), D.AddHours(8) }, Db.DoseTimes("F1"));
         }
 
         [Fact]

@@ -106,23 +106,30 @@ namespace BRARARIO.Common.Tests
         }
 
         [Fact]
-        public void ExpandInProfileByWard_ExpandsTheWardsLongTermOrdersUpToTheNextDrugTime()
+        public void ExpandInProfileByWard_ExpandsTheWardsLongTermOrdersUpToTheNextDrugTime_AFailedOrderIsLeftForTheNextRun()
         {
             Db.Pharmacy("09:00", 1);
+            Db.Usage("NONE");
             Db.Order("D1", 2, "BID", Today.AddHours(7));
             Db.Order("T1", 2, "BID", Today.AddHours(7), longOrTemp: 2);
             Db.Order("P1", 2, "8001", Today.AddHours(7));
+            Db.Order("N1", 2, "NONE", Today.AddHours(7));
+            object noTimeExpandTime = ExpandTime("N1");
 
             DateTime cutOff;
             DataTable orders = helper.GetInBatchOrderByWard("Z1", "W01", out cutOff);
             Assert.Equal(Today.AddDays(1).AddHours(14), cutOff);
-            Assert.Equal(new object[] { "D1", "P1" }, orders.Rows.Cast<DataRow>().Select(r => r["OrderNo"]).OrderBy(o => o).ToArray());
+            Assert.Equal(new object[] { "D1", "N1", "P1" }, orders.Rows.Cast<DataRow>().Select(r => r["OrderNo"]).OrderBy(o => o).ToArray());
 
-            Assert.True(helper.ExpandInProfileByWard("Z1", "W01", orders, cutOff));
+            // N1's usage has no time points: it fails, and only it.
+            Assert.False(helper.ExpandInProfileByWard("Z1", "W01", orders, cutOff));
 
             Assert.Equal(new[] { Today.AddHours(8), Today.AddHours(16), Today.AddDays(1).AddHours(8) }, Db.DoseTimes("D1"));
             Assert.Equal(new[] { cutOff }, Db.DoseTimes("P1"));
             Assert.Equal(cutOff, ExpandTime("D1"));
+            Assert.Empty(Db.DoseTimes("N1"));
+            Assert.Equal(noTimeExpandTime, ExpandTime("N1"));
+            Assert.Equal("P", Db.Scalar("SELECT OrderStatus FROM dbo.MedItem WHERE OrderNo = 'N1'"));
             Assert.Equal(cutOff, Db.Scalar("SELECT UDDTime FROM dbo.Bed WHERE VisitNo = 'V001'"));
             Assert.Equal(4, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM dbo.Log_MedExpandDt")));
             Assert.Equal(new object[] { 2, 2 }, Db.Query("SELECT ExpandType FROM dbo.Log_MedExpandMt").Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
