@@ -763,9 +763,7 @@ namespace BRARARIO.Common
 
                 int index2 = j;
                 DateTime dtPreExecTime = Convert.ToDateTime( drRow["PreExecTime"] );
-                // Only the day of month is compared, not the full date. Dates a month apart with
-                // the same day also match here.
-                if (dtPreExecTime.Day == dTakeTime.Day)
+                if (dtPreExecTime.Date == dTakeTime.Date)
                 {
                     // Only the first slot added in this call can get Index2 = 0. That happens when
                     // PreExecTime itself is one of that day's regular times, which marks it as the
@@ -833,7 +831,7 @@ namespace BRARARIO.Common
 
                 int index2 = j;
                 DateTime dtPreExecTime = Convert.ToDateTime( drRow["PreExecTime"] );
-                if (dtPreExecTime.Day == dTakeTime.Day)
+                if (dtPreExecTime.Date == dTakeTime.Date)
                 {
                 
                     DateTime dNow = dtPreExecTime.Date;
@@ -849,9 +847,7 @@ namespace BRARARIO.Common
                 decimal qty = PubExpanHelper.GetTotQty( Query, drRow, dUsed, dTakeTime, index2 );
                 string saleUnit = StrHelper.Obj2StrTrim( drRow["SaleUnit"] );
                 DataResult res = NewExpand( drRow , dTakeTime , execQty , qty , saleUnit , string.Empty ,string.Empty, log );
-                // ToList() makes a new list, so the child record ids are added to a copy.
-                // result.RecordIdes stays unchanged.
-                result.RecordIdes.ToList().AddRange( res.RecordIdes );
+                result.RecordIdes.AddRange( res.RecordIdes );
                 if (!res.Success)
                 {
                     result.Success = false;
@@ -930,9 +926,7 @@ namespace BRARARIO.Common
                 Query.Command.Add( "  FROM Bed" );
                 Query.Command.Add( " WHERE Ward    = @Ward" );
                 Query.Command.Add( "   AND Zone    = @Zone" );
-                // The OR also lets through empty-string VisitNo. Beds with no patient and an empty
-                // string are still returned.
-                Query.Command.Add("   AND (VisitNo is not null or VisitNo <>'')");
+                Query.Command.Add("   AND (VisitNo is not null and VisitNo <>'')");
 
                 Query.ParamByName( "Ward" ).SetString( ward );
                 Query.ParamByName( "Zone" ).SetString( zone );

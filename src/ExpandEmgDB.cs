@@ -138,6 +138,7 @@ namespace BRARARIO.Common
                         // earlier iterations are not carried into the returned failure result.
                         if (!logresult.Success)
                         {
+                            drRow["InvNo"] = invNo;
                             return logresult;
                         }
                         result.RecordIdes.AddRange(logresult.RecordIdes);

@@ -1153,13 +1153,13 @@ namespace BRARARIO.Common
         {
             DateTime dtSysTime = PubExpanHelper.GetSysDateTime(dbSql);
 
-            DataResult dr = ExpandInProfileByOrder(orderNo, false, dtSysTime, execQty, StaticStr.UpdateUser, dbSql, null, log, 3,frozenDs);
+            DataResult dr = ExpandInProfileByOrder(orderNo, false, dtSysTime, execQty, updateUser, dbSql, null, log, 3,frozenDs);
             return dr;
         }
 
         public DataResult ExpandInCxByOrder(string orderNo, decimal? execQty, string updateUser, DateTime execTime, BRARARIO.Common.Expand.Log.LogModel log = null, Sql dbSql = null,DataSet frozenDs=null)
         {
-            DataResult dr = ExpandInProfileByOrder(orderNo, false, execTime, execQty, StaticStr.UpdateUser, dbSql, null, log, 3,frozenDs);
+            DataResult dr = ExpandInProfileByOrder(orderNo, false, execTime, execQty, updateUser, dbSql, null, log, 3,frozenDs);
             return dr;
         }
 
@@ -1173,7 +1173,7 @@ namespace BRARARIO.Common
         {
             DateTime dtSysTime = PubExpanHelper.GetSysDateTime(dbSql);
 
-            DataResult dr = ExpandInProfileByOrder(orderNo, false, dtSysTime, 0, StaticStr.UpdateUser, dbSql, null, log, 3,frozenDs);
+            DataResult dr = ExpandInProfileByOrder(orderNo, false, dtSysTime, 0, updateUser, dbSql, null, log, 3,frozenDs);
             return dr;
         }
 

@@ -140,6 +140,7 @@ namespace BRARARIO.Common
                             // stay in the database, but they are not added to this result.
                             if (!jr.Success)
                             {
+                                drRow["InvNo"] = invNo;
                                 return jr;
                             }
                             result.RecordIdes.AddRange(jr.RecordIdes);
@@ -189,8 +190,8 @@ namespace BRARARIO.Common
             {
                 throw new Exception("展开频率时间点错误,无法展开");
             }
-            // DayNum is the number of doses per day taken from the time-point pattern, for example
-            // 3 for a pattern with three '1' flags.
+            // DayNum is the number of pieces of the time-point pattern, one more than its '1'
+            // flags (4 for three flags); TimeModel.Format takes the extra one off again.
             tm.DayNum = timePoints.Length;
             int IIStyle = 0; //展开时间标识
             if (bFirstTime) ////第一次展开

@@ -352,10 +352,7 @@ namespace BRARARIO.Common
                 meiEntity.StatusChangeTime = DateTime.Now;
                 #region 药品展开类型设置
 
-                // This is a substring test on a string, so a BigType of "1", "2", "3", "11", "1,1"
-                // and so on also match. An empty BigType matches too, because every string
-                // contains the empty string.
-                if ("11,12,13".Contains(StrHelper.Obj2StrTrim(drNow["BigType"])))
+                if ("11,12,13".Split(',').Contains(StrHelper.Obj2StrTrim(drNow["BigType"])))
                 {
                     if (StrHelper.Obj2StrTrim(drNow["WayType"]).Equals("1")) //注射用药
                         meiEntity.DrugExpandType = 21; //立即生效，等待皮试结果
@@ -718,7 +715,7 @@ namespace BRARARIO.Common
                 }
                 else
                 {
-                    return quantity * dqjx * jxl;
+                    return quantity * dqjx * sldwjhxs;
                 }
             }
             else if (doseUnit == dwxs)

@@ -45,6 +45,8 @@ namespace BRARARIO.Common.Tests
             DataRow dose = Assert.Single(Rows("D1"));
             Assert.Equal(Today.AddHours(8), dose["PreExecTime"]);
             Assert.Equal(1m, dose["TotDrugQty"]);
+            // BigType 1 is none of the types 11, 12 and 13 that set DrugExpandType.
+            Assert.Equal(DBNull.Value, Db.Scalar("SELECT DrugExpandType FROM dbo.MedExpanItem WHERE ItemNo = 'D1-1'"));
             DataRow fee = Assert.Single(Db.Query("SELECT RecordId, BillingPrice FROM dbo.MedExpandItemCharge").Rows.Cast<DataRow>());
             Assert.Equal(dose["RecordId"].ToString(), fee["RecordId"].ToString());
             Assert.Equal(2.5m, fee["BillingPrice"]);
