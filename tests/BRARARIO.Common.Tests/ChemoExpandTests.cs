@@ -6,7 +6,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Job 5 and the chemo part of job 6: inpatient chemotherapy drug orders (ExpandInChemoDB).
+    /// Inpatient chemotherapy drug orders (ExpandInChemoDB), by order and by ward.
     /// A chemo group is main order C1 (item C1-1, 10.00 a dose) with order C2 in its group, both IsChemo = 1.
     /// </summary>
     public class ChemoExpandTests

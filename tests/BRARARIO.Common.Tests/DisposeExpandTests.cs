@@ -6,7 +6,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Job 2 and the treatment part of job 6: treatment (non-drug) orders expanded into dose records.
+    /// Treatment (non-drug) orders expanded into dose records, by order and by ward.
     /// </summary>
     public class DisposeExpandTests
     {

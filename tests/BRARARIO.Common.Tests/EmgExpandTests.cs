@@ -6,7 +6,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Job 3 and the emergency part of job 6: emergency drug orders (visit type '04', V_Emg_ExpandDrug).
+    /// Emergency drug orders (visit type '04', V_Emg_ExpandDrug), by order and by ward.
     /// Patient V004 (chart C004) lies in bed E1-01 of the emergency ward E01 (zone Z1, department D02).
     /// </summary>
     public class EmgExpandTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Job 9: the cost-freeze check that expansion makes on the HIS platform (stand-in) for each patient.
+    /// The cost-freeze check that expansion makes on the HIS platform (stand-in) for each patient.
     /// What turns it on: the platform's answer (status 1 frozen, or status 0 with suggestion 2 建议冻结), an InPatient row
     /// admitted longer ago than 公用_入院不冻结医嘱时间 hours (24 when unset), and FreezeControl ('1006', 'A').ControlType:
     /// "1" or no row = message to the department only, "2" = the patient's doses are written flagged frozen.

@@ -47,7 +47,7 @@ namespace BRARARIO.Common.Tests
     }
 
     /// <summary>
-    /// Jobs 8 and 10: cost freeze and the other HIS platform calls against the stand-in.
+    /// Cost freeze and the other HIS platform calls against the stand-in.
     /// </summary>
     public class HisPlatformTests
     {

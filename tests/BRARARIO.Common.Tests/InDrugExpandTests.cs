@@ -6,7 +6,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Job 4 and the inpatient part of job 6: ordinary inpatient drug orders (ExpandInpDB), by order and by ward.
+    /// Ordinary inpatient drug orders (ExpandInpDB), by order and by ward.
     /// Ward W01 takes its drugs at 14:00 every made day; usage BID doses at 08:00 and 16:00.
     /// </summary>
     public class InDrugExpandTests

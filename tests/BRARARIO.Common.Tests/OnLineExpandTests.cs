@@ -9,7 +9,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Job 1 (online expansion of the queue) end to end, and jobs 11-14: special items, the expansion log,
+    /// Online expansion of the queue end to end, then special items, the expansion log,
     /// nursing tasks and the data helpers.
     /// </summary>
     public class OnLineExpandTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Rules the jobs rest on that need neither the database nor the HIS platform.
+    /// Rules the expansion rests on that need neither the database nor the HIS platform.
     /// </summary>
     public class RuleTests
     {

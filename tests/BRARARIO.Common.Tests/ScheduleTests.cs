@@ -6,7 +6,7 @@ using Xunit;
 namespace BRARARIO.Common.Tests
 {
     /// <summary>
-    /// Job 7: schedule and queue look-ups on the database.
+    /// Schedule and queue look-ups on the database.
     /// </summary>
     public class ScheduleTests
     {
