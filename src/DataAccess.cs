@@ -44,7 +44,7 @@ namespace BRARARIO.Common
         /// <returns></returns>
         internal DataTable GetNewExpandMedOrderQueue(string orderType, bool isEqual)
         {
-            string anySiteNo = "0000";
+            string anySiteNo = StaticStr.StaitcSiteNo;
             // When the site setting is "1" only orders with VerifyFlag=1 are returned.
             string considerVerifyCFG = PubExpanHelper.GetSitePare(Query, anySiteNo, "医嘱展开_是否审方后展开");
             string sql = "SELECT  * FROM  V_In_ExpandOnLine where 1=1";
@@ -177,8 +177,8 @@ namespace BRARARIO.Common
             DataTable dtReturn = null;
             try
             {
-                string val = PubExpanHelper.GetSitePare(Query, "0000", "公用_未设置展开时间的病区默认展开时间");
-                string startTimeStr = PubExpanHelper.GetSitePare(Query, "0000", "公用_未设置展开时间的病区默认启动展开时间");
+                string val = PubExpanHelper.GetSitePare(Query, StaticStr.StaitcSiteNo, "公用_未设置展开时间的病区默认展开时间");
+                string startTimeStr = PubExpanHelper.GetSitePare(Query, StaticStr.StaitcSiteNo, "公用_未设置展开时间的病区默认启动展开时间");
                 // With the default time setting blank, null is returned and no wards are added.
                 if (!string.IsNullOrWhiteSpace(val))
                 {

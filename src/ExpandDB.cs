@@ -98,7 +98,7 @@ namespace BRARARIO.Common
             // 转至开方时间
             string orderType = StrHelper.Obj2StrTrim( drRow["OrderType"] );
             // 只针对药品医嘱
-            if (orderType == "2")
+            if (orderType == ((int)ItemOrderType.药品).ToString())
             {
                 string pivaType = StrHelper.Obj2StrTrim( drRow["PIVAType"] );
                 if (pivaType == "1")
@@ -416,7 +416,7 @@ namespace BRARARIO.Common
                 string itemNo = StrHelper.Obj2StrTrim( dr["ItemNo"] );     //开出医嘱的组套号
                 string orderType = StrHelper.Obj2StrTrim( dr["OrderType"] ); ;
 
-                if (orderType == "2")
+                if (orderType == ((int)ItemOrderType.药品).ToString())
                 {
                     // For drug orders, only the group's main row, where ItemNo equals PairItemNo,
                     // creates a task. Rows with either number blank are not held back.
@@ -664,7 +664,7 @@ namespace BRARARIO.Common
             if (result.Success)
             {
                 string orderType = StrHelper.Obj2StrTrim( drRow["OrderType"] );           
-                if (orderType == "2") // 药品
+                if (orderType == ((int)ItemOrderType.药品).ToString()) // 药品
                 {
                     // Drug execution tasks are skipped for frozen items. Every non-drug order gets
                     // a treatment task, and type 4 also gets an examination request task.
@@ -698,7 +698,7 @@ namespace BRARARIO.Common
                     }, 
                     drRow);
 
-                    if (orderType == "4")
+                    if (orderType == ((int)ItemOrderType.检查).ToString())
                     {
                         AddTask( new TaskModel()
                         {

@@ -545,7 +545,7 @@ namespace BRARARIO.Common
             Query.ParamByName("Ward").SetString(Ward);
             // Only the date is passed, so make dates on the current day are excluded by the strict
             // less-than.
-            Query.ParamByName("NowTime").SetDateTime(NowTime.ToString("yyyy-MM-dd"));
+            Query.ParamByName("NowTime").SetDateTime(NowTime.ToString(ExpandHelper.DtFromat));
             DataTable dt = Query.ExecuteQuery();
             return Convert.ToDateTime(dt.Rows[0]["PreExpandDateTime"]);
         }

@@ -231,7 +231,7 @@ namespace BRARARIO.Common
                 dtExpandTime = GetExpandTime(drNow, dbHelper, IOrderType.诊疗, model.NowExpandTime, model.EndTime, dtOrderTable, null);
                 // GetExpandTime signals failure with Time.MaxDateTime. Only the date part is
                 // compared, so any time on that date counts as the error value.
-                if (dtExpandTime.DateEqual(Time.MaxDateTime, "yyyy-MM-dd"))
+                if (dtExpandTime.DateEqual(Time.MaxDateTime, DtFromat))
                 {
                     model.Log.MedExpandMt.ReMark = "首次展开获取截止时间错误";
                     result.Success = false;
@@ -246,7 +246,7 @@ namespace BRARARIO.Common
                 // replaces whatever cut-off was computed. Any exception here is only noted in the
                 // log remark, and expansion continues.
                 string orderType = StrHelper.Obj2StrTrim(drNow["OrderType"]);
-                if (orderType == "5")
+                if (orderType == ((int)ItemOrderType.输血).ToString())
                 {
                     if (model.NowExpandTime.HasValue)
                         dtExpandTime = model.NowExpandTime.Value;//输血医嘱时间特殊处理
@@ -493,7 +493,7 @@ namespace BRARARIO.Common
                     // Rebuilt on every pass as today's date at 06:59:59. An order processed after
                     // midnight gets the new day's date.
                     DateTime dtNextWorkTime =
-                        Convert.ToDateTime(string.Format("{0} {1}", DateTime.Now.ToString("yyyy-MM-dd"), "06:59:59"));
+                        Convert.ToDateTime(string.Format("{0} {1}", DateTime.Now.ToString(DtFromat), "06:59:59"));
                     bool bSuccess = PubExpanHelper.SetLog(dtNextWorkTime, dtExpandTime, order, m =>
                         {
                             string orderNo = StrHelper.Obj2StrTrim(order["OrderNo"]);
@@ -780,7 +780,7 @@ namespace BRARARIO.Common
             if (!bTemp && !bPrn)
             {
                 dtExpandTime = GetExpandTime(drNow, dbHelper, IOrderType.药品, model.NowExpandTime, model.EndTime, dtOrderTable, ipModel);
-                if (dtExpandTime.DateEqual(Time.MaxDateTime, "yyyy-MM-dd"))
+                if (dtExpandTime.DateEqual(Time.MaxDateTime, DtFromat))
                 {
                     model.Log.MedExpandMt.ReMark = "首次展开获取截止时间错误";
                     result.Success = false;
@@ -991,7 +991,7 @@ namespace BRARARIO.Common
 
             // A cut-off on the sentinel date means no valid schedule, so the whole ward is
             // refused.
-            if (dtExpandTime.DateEqual(Time.MaxDateTime, "yyyy-MM-dd"))
+            if (dtExpandTime.DateEqual(Time.MaxDateTime, DtFromat))
             {
                 return false;
             }
@@ -1284,7 +1284,7 @@ namespace BRARARIO.Common
             if (!bTemp && !bPrn)
             {
                 dtExpandTime = GetExpandTime(drNow, dbHelper, IOrderType.药品, model.NowExpandTime, model.EndTime, dtOrderTable, ipModel);
-                if (dtExpandTime.DateEqual(Time.MaxDateTime, "yyyy-MM-dd"))
+                if (dtExpandTime.DateEqual(Time.MaxDateTime, DtFromat))
                 {
                     model.Log.MedExpandMt.ReMark = "首次展开获取截止时间错误";
                     result.Success = false;
@@ -1484,7 +1484,7 @@ namespace BRARARIO.Common
 
         public bool ExpandInProfileByWard(string zone, string ward, DataTable dtOrder, DateTime dtExpandTime)
         {
-            if (dtExpandTime.DateEqual(Time.MaxDateTime, "yyyy-MM-dd"))
+            if (dtExpandTime.DateEqual(Time.MaxDateTime, DtFromat))
             {
                 return false;
             }
@@ -1760,7 +1760,7 @@ namespace BRARARIO.Common
             if (!bTemp && !bPrn)
             {
                 dtExpandTime = GetExpandTime(drNow, dbHelper, IOrderType.药品, model.NowExpandTime, model.EndTime, dtOrderTable, ipModel);
-                if (dtExpandTime.DateEqual(Time.MaxDateTime, "yyyy-MM-dd"))
+                if (dtExpandTime.DateEqual(Time.MaxDateTime, DtFromat))
                 {
                     model.Log.MedExpandMt.ReMark = "首次展开获取截止时间错误";
                     result.Success = false;
@@ -1967,7 +1967,7 @@ namespace BRARARIO.Common
         {
 
             // The sentinel date check matches the other drug ward paths.
-            if (dtExpandTime.DateEqual(Time.MaxDateTime, "yyyy-MM-dd"))
+            if (dtExpandTime.DateEqual(Time.MaxDateTime, DtFromat))
             {
                 return false;
             }
@@ -2147,7 +2147,7 @@ namespace BRARARIO.Common
 
                         // Any order type other than "2" goes to treatment expansion, whatever its
                         // visit type.
-                        if (orderType != "2")
+                        if (orderType != ((int)ItemOrderType.药品).ToString())
                         {
                             if (PubExpanHelper.SetLog(orderNo, (o, m) =>
                                 {
@@ -2289,14 +2289,14 @@ namespace BRARARIO.Common
             DataAccess dal = new DataAccess();
 
             // Same queue query restricted with "2" and true. The next method passes false.
-            return dal.GetNewExpandMedOrderQueue("2",true);
+            return dal.GetNewExpandMedOrderQueue(((int)ItemOrderType.药品).ToString(),true);
 
         }
 
         public DataTable GetDisposeExpandMedOrderQueue()
         {
             DataAccess dal = new DataAccess();
-            return dal.GetNewExpandMedOrderQueue("2", false);	
+            return dal.GetNewExpandMedOrderQueue(((int)ItemOrderType.药品).ToString(), false);	
         }
 
         public bool IsStartExpandWard()
@@ -2331,7 +2331,7 @@ namespace BRARARIO.Common
                 dtExpandTime = nowExpandTime.Value;
             }
             string usageNo = StrHelper.Obj2StrTrim(drRow["UsageNo"]);
-            if (usageNo == "9999")
+            if (usageNo == PubExpanHelper.U_持续使用)
             {
                 if (execQty.HasValue && execQty.Value > 0)
                 {
@@ -2342,7 +2342,7 @@ namespace BRARARIO.Common
                     return result;
                 }
             }
-            else if (usageNo == "8001")
+            else if (usageNo == PubExpanHelper.U_需要时使用)
             {
                 result = dbHelper.ExpandPRNOrCXOrderProfile(drRow, model, dtExpandTime, execQty, log);
             }
@@ -2466,7 +2466,7 @@ namespace BRARARIO.Common
         private DateTime SetEndTime(DataTable dt, string orderNo, InvTemp model, DateTime dtExpandTime, ExpandDB dbHelper)
         {
             var rows = dt.Rows.Cast<DataRow>();
-            var fromVal = PubExpanHelper.GetSitePare(dbHelper.Query, "0000", "公用_针剂包含类型");
+            var fromVal = PubExpanHelper.GetSitePare(dbHelper.Query, StaticStr.StaitcSiteNo, "公用_针剂包含类型");
             // The infusion rule runs only when the site parameter is blank or there is no Form
             // column. A configured parameter disables it, even when no row matches.
             if (!string.IsNullOrWhiteSpace(fromVal) && dt.Columns.Contains("Form"))

@@ -484,7 +484,7 @@ namespace BRARARIO.Common
             Query.ParamByName("Zone").SetString(Zone);
             Query.ParamByName("Ward").SetString(Ward);
             // Only the date part is passed, so make dates on the same day as NowTime are excluded.
-            Query.ParamByName("NowTime").SetDateTime(NowTime.ToString("yyyy-MM-dd"));
+            Query.ParamByName("NowTime").SetDateTime(NowTime.ToString(ExpandHelper.DtFromat));
             DataTable dtSchedule = Query.ExecuteQuery();
             // Throws when no row exists; the caller turns this into Time.MaxDateTime.
             return Convert.ToDateTime(dtSchedule.Rows[0]["PreExpandDateTime"]);

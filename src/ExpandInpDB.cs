@@ -559,7 +559,7 @@ namespace BRARARIO.Common
             Query.ParamByName("Zone").SetString(Zone);
             Query.ParamByName("Ward").SetString(Ward);
 
-            Query.ParamByName("NowTime").SetDateTime(NowTime.ToString("yyyy-MM-dd"));
+            Query.ParamByName("NowTime").SetDateTime(NowTime.ToString(ExpandHelper.DtFromat));
 
             DataTable dtExpand = Query.ExecuteQuery();
 

@@ -225,7 +225,7 @@ namespace BRARARIO.Common
                     DataRow[] drs = dt.Select(exp, "PreExpandDateTime ASC");
                     return Convert.ToDateTime(drs[0]["PreExpandDateTime"]);
                 }
-                string preExpandHmPare = PubExpanHelper.GetSitePare(dbHelper, "0000", "公用_未设置展开时间的病区默认展开时间");
+                string preExpandHmPare = PubExpanHelper.GetSitePare(dbHelper, StaticStr.StaitcSiteNo, "公用_未设置展开时间的病区默认展开时间");
                 DateTime nowDate = DateTime.Now.Date;
                 if (expandTime.HasValue)
                 {

@@ -384,7 +384,7 @@ namespace BRARARIO.Common
                 meiEntity.RetreatNum = meiEntity.TotDrugQty;
 
                 //核对设置
-                string strSetPar = GetSitePare(dbHelper, "0000", "公用_展开记录是否需要核对");
+                string strSetPar = GetSitePare(dbHelper, StaticStr.StaitcSiteNo, "公用_展开记录是否需要核对");
                 // When the check parameter is "0", records are inserted already checked, and
                 // CheckTime is copied from the entity's CreateTime.
                 if (strSetPar == "0")
@@ -547,7 +547,7 @@ namespace BRARARIO.Common
             }
 
             //累计参数控制标记
-            string atPar = GetSitePare(dbHelper, "0000", "公用_展开记录是否启用累积计算功能");
+            string atPar = GetSitePare(dbHelper, StaticStr.StaitcSiteNo, "公用_展开记录是否启用累积计算功能");
             // When the site switch is "0", accumulation is off. An empty or missing value lets
             // accumulation go ahead.
             if (atPar == "0")
@@ -1256,7 +1256,7 @@ namespace BRARARIO.Common
         {
             try
             {
-                string siteNo = "0000";//院区编号
+                string siteNo = StaticStr.StaitcSiteNo;//院区编号
                 string freezeTime = GetSitePare(dbHelper, siteNo, "医嘱展开_冻结时间内药品是否补展开");
                 // The parameter is "0" when frozen periods must be skipped. An empty value, "1" or
                 // any other value lets every time expand.
@@ -1404,7 +1404,7 @@ namespace BRARARIO.Common
         public static bool SetLog(DateTime start, DateTime stop, DataRow row, Func<LogModel, bool> expand)
         {
             // Log for a run over a time range (type 2), with the range recorded on the master row.
-            LogModel model = PubCommon.CreateLogModel(2, "", 1);
+            LogModel model = PubCommon.CreateLogModel((int)ExpandLogType.批量展开, "", 1);
             model.MedExpandMt.ExpandStartTime = start;
             model.MedExpandMt.ExpandEndTime = stop;
             try
@@ -1958,7 +1958,7 @@ namespace BRARARIO.Common
                 string str;
                 try
                 {
-                    str = GetSitePare(query, "0000", "公用_入院不冻结医嘱时间");
+                    str = GetSitePare(query, StaticStr.StaitcSiteNo, "公用_入院不冻结医嘱时间");
                     iWitHour = Convert.ToInt32(str);
                 }
                 catch (Exception)
@@ -2037,7 +2037,7 @@ namespace BRARARIO.Common
         /// <param name="num"></param>
         private static void SetInpationFreezeFlag(Sql query,string visitNo, string num)
         {
-            string strValue = GetSitePare(query, "0000", "公用_展开时是否设置Inpatient表冻结标志");
+            string strValue = GetSitePare(query, StaticStr.StaitcSiteNo, "公用_展开时是否设置Inpatient表冻结标志");
             if (strValue == "1")
             {
                 string strSql = "UPDATE dbo.InPatient SET FreezeFlag=@freezdFlag WHERE VisitNo=@VisitNo";
