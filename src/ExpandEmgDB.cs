@@ -425,7 +425,7 @@ namespace BRARARIO.Common
                 // If the next expansion falls on a later day, or later the same day, that
                 // expansion time is returned. Only when the order comes after it (not reached as
                 // written, since it is strictly later) is the following drug-delivery time used.
-                if (Convert.ToDateTime(orderTime).Date != nextExpandTime.Date)
+                if (orderTime.Date != nextExpandTime.Date)
                 {
                     return nextExpandTime;
                 }
@@ -515,7 +515,7 @@ namespace BRARARIO.Common
                 // the catch and MaxDateTime is returned.
                 if (drows != null && drows.Length > 0) return Convert.ToDateTime(drows[0]["PreExpandDateTime"]);
                 var preExpandDateTime = GetPreExpandScheduleByNowTime(Zone, Ward, OrderTime);
-                return Convert.ToDateTime(preExpandDateTime);
+                return preExpandDateTime;
             }
             catch
             {

@@ -458,7 +458,7 @@ namespace BRARARIO.Common
                 }
 
                 DateTime preDateTime = GetPreExpandScheduleByNowTime(Zone, Ward, OrderTime);
-                return Convert.ToDateTime(preDateTime);
+                return preDateTime;
             }
             catch
             {
@@ -537,7 +537,7 @@ namespace BRARARIO.Common
                 DateTime nextExpand = GetNextWardExpandSchedule(zone, ward, orderTime, orderType);
 
                 //如果不是同一天
-                if (Convert.ToDateTime(orderTime).Date != nextExpand.Date)
+                if (orderTime.Date != nextExpand.Date)
                 {
                     return nextExpand;
                 }

@@ -530,7 +530,7 @@ namespace BRARARIO.Common
                 else
                 {
                     var results = GetPreExpandScheduleByNowTime(Zone, Ward, OrderTime);
-                    return Convert.ToDateTime(results);
+                    return results;
                 }
             }
             catch

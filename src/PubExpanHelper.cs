@@ -1159,19 +1159,19 @@ namespace BRARARIO.Common
         internal static DateTime GetTakeDate(DateTime date, string repeatType, string repeatValue)
         {
             DateTime newTakeDate = DateTime.Now;
-            if (repeatType.ToString().Equals("D"))
+            if (repeatType.Equals("D"))
             {
-                newTakeDate = Convert.ToDateTime(date).AddDays(Convert.ToInt32(repeatValue));
+                newTakeDate = date.AddDays(Convert.ToInt32(repeatValue));
             }
-            else if (repeatType.ToString().Equals("W"))
+            else if (repeatType.Equals("W"))
             {
-                date = Convert.ToDateTime(date).Date;
+                date = date.Date;
                 // DayOfWeek gives Sunday as 0, so a "7" in the week pattern is mapped to "0"
                 // before matching.
                 string weekRepeat = repeatValue.Replace('7', '0');//'0'代表周日，而'7'不代表周日
                 for (int iRepat = 1; iRepat <= 7; iRepat++)
                 {
-                    newTakeDate = Convert.ToDateTime(date).AddDays(iRepat);
+                    newTakeDate = date.AddDays(iRepat);
                     string strWeek = ((int)newTakeDate.DayOfWeek).ToString();
                     // The match is a substring test, so the pattern is expected to hold single
                     // digits, for example "135".
