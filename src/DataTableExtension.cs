@@ -24,8 +24,6 @@ namespace BRARARIO.Common
         {
             //创建一个属性的列表
             List<T> modelList = new List<T>();
-            //获取DataRow实体的类型信息
-            Type t = typeof(T);
             //获得类型的属性属性数据
             List<PropertyInfo> propertiesInfo = new List<PropertyInfo>(typeof(T).GetProperties());
             //遍历DataTable的所有数据行

@@ -525,8 +525,7 @@ namespace BRARARIO.Common
                 // present anywhere in RepeatValue counts.
                 string repStr = repeatValue.Replace( '7', '0' );
                 bool isAdd = false;
-                DateTime dDate = dTakeTime;
-                if (repStr.IndexOf( ((int)dDate.DayOfWeek).ToString() ) != -1)
+                if (repStr.IndexOf( ((int)dTakeTime.DayOfWeek).ToString() ) != -1)
                 {
                     isAdd = true;
                 }

@@ -342,11 +342,10 @@ namespace BRARARIO.Common
         {
           return result;
         }
-        DateTime preExecTime = endTime;
         decimal? totQty = PubCommon.GetDecimalNull(drRow["TotDrugQty"]); //医嘱总剂量
         string strUnit = StrHelper.Obj2StrTrim(drRow["TotDrugUnit"]); //给药单位
 
-        return NewExpand(drRow, preExecTime, execQty, totQty, strUnit, null, null, log);
+        return NewExpand(drRow, endTime, execQty, totQty, strUnit, null, null, log);
       }
       catch (Exception ex)
       {

@@ -313,11 +313,10 @@ namespace BRARARIO.Common
                 }
                 // As-needed and one-off orders expand a single record stamped at the cutoff time,
                 // with no prior used quantity offset (index 0).
-                DateTime time = endTime;
                 decimal used = Convert.ToDecimal(drRow["UsedQty"]);
-                decimal totQty = PubExpanHelper.GetTotQty(Query, drRow, used, time, 0);
+                decimal totQty = PubExpanHelper.GetTotQty(Query, drRow, used, endTime, 0);
                 string totUnit = StrHelper.Obj2StrTrim(drRow["SaleUnit"]);
-                result = NewExpand(drRow, time, execQty, totQty, totUnit, String.Empty, String.Empty, log);
+                result = NewExpand(drRow, endTime, execQty, totQty, totUnit, String.Empty, String.Empty, log);
 
             }
             catch (Exception ex)

@@ -339,7 +339,6 @@ namespace BRARARIO.Common
                                               select row;
 
                 //只要有一条数据取药注射了，就跳过这个医嘱id的
-                DateTime nextExpandTime = expandTime;
                 // If any existing record still has no ExecuteUserId1, nothing new is expanded and
                 // a success result with no records is returned.
                 if (invDrs.Any())
@@ -347,14 +346,14 @@ namespace BRARARIO.Common
                     return expandResult;
                 }
 
-                drRow["InvNo"] = GetNewTpnInvNo(drRow, nextExpandTime, invModel);
+                drRow["InvNo"] = GetNewTpnInvNo(drRow, expandTime, invModel);
 
                 decimal baseQty = Convert.ToDecimal(drRow["UsedQty"]);
                 // A PRN or CX order expands a single record at expandTime, with index 0 and the
                 // current UsedQty as base.
-                decimal QtyTot = PubExpanHelper.GetTotQty(Query, drRow, baseQty, nextExpandTime, 0);
+                decimal QtyTot = PubExpanHelper.GetTotQty(Query, drRow, baseQty, expandTime, 0);
                 string admDocId = drRow["SaleUnit"].Obj2StrTrim();
-                expandResult = NewExpand(drRow, nextExpandTime, execQty, QtyTot, admDocId, string.Empty, string.Empty, log);
+                expandResult = NewExpand(drRow, expandTime, execQty, QtyTot, admDocId, string.Empty, string.Empty, log);
 
             }
             catch (Exception ex)

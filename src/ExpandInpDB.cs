@@ -337,21 +337,20 @@ namespace BRARARIO.Common
                 // If any earlier as-needed record for this item has no executing user yet, nothing
                 // new is expanded. This stops a second dose from being queued before the first one
                 // is given.
-                int prnhour = rs.Count();
-                if (prnhour > 0)
+                int count = rs.Count();
+                if (count > 0)
                 {
                     return jr;
                 }
 
-                DateTime now = expandTime;
-                drRow["InvNo"] = GetNewTpnInvNo(drRow, now, invModel);
+                drRow["InvNo"] = GetNewTpnInvNo(drRow, expandTime, invModel);
 
 
                 decimal totDrugQty = Convert.ToDecimal(drRow["UsedQty"]);
-                decimal lastTotQty = PubExpanHelper.GetTotQty(Query, drRow, totDrugQty, now, 0);
+                decimal lastTotQty = PubExpanHelper.GetTotQty(Query, drRow, totDrugQty, expandTime, 0);
                 string saleUnit = StrHelper.Obj2StrTrim(drRow["SaleUnit"]);
 
-                jr = NewExpand(drRow, now, execQty, lastTotQty, saleUnit, string.Empty, string.Empty, log);
+                jr = NewExpand(drRow, expandTime, execQty, lastTotQty, saleUnit, string.Empty, string.Empty, log);
             }
             catch (Exception ex)
             {

@@ -2092,16 +2092,15 @@ namespace BRARARIO.Common
         {
             if (frozenDataSet != null)
             {
-                DataSet ds = frozenDataSet;
-                if (ds.Tables.Count > 0)//有冻结的医嘱
+                if (frozenDataSet.Tables.Count > 0)//有冻结的医嘱
                 {
-                    if (ds.Tables[0].Rows.Count > 0)
+                    if (frozenDataSet.Tables[0].Rows.Count > 0)
                     {
                         // Only the first order row's visit number and item number are checked. If
                         // that item is in the frozen list, every row in dtOrders is marked frozen.
                         DataRow epRow = dtOrders.Rows[0];
                         string visitNo = StrHelper.Obj2StrTrim(epRow["VisitNo"]);
-                        DataTable dtFreezes = ds.Tables.OfType<DataTable>().FirstOrDefault(n => n.TableName == string.Format("Frozen{0}", visitNo));
+                        DataTable dtFreezes = frozenDataSet.Tables.OfType<DataTable>().FirstOrDefault(n => n.TableName == string.Format("Frozen{0}", visitNo));
                         if (dtFreezes == null) return dtOrders;
                         IEnumerable<DataRow> freezeRows = dtFreezes.Rows.OfType<DataRow>().Where(n => StrHelper.Obj2StrTrim(n["ItemNo"]) == StrHelper.Obj2StrTrim(epRow["ItemNo"]));
                         if (freezeRows.Any())

@@ -202,14 +202,13 @@ namespace HisProxy.Interfaces.Expand
             xmlInDocument.AppendChild(root);
             XmlElement baseInfo = xmlInDocument.CreateElement("BASEINFO");
             root.AppendChild(baseInfo);
-            string hisOperatorNo = operatorNo;
             // Assigning InnerXml parses the markup. The operator values go in unescaped, so a name
             // containing '<' or '&' makes this throw.
             baseInfo.InnerXml = string.Format(
             @"<CAOZUOYDM>{0}</CAOZUOYDM><CAOZUOYXM>{1}</CAOZUOYXM><CAOZUORQ>{2}</CAOZUORQ><XITONGBS>{3}</XITONGBS>
                                               <FENYUANDM>{4}</FENYUANDM><JIGOUDM>{5}</JIGOUDM><JESHOUJGDM>{6}</JESHOUJGDM><ZHONGDUANJBH>{7}</ZHONGDUANJBH>
                                               <ZHONGDUANLSH>{8}</ZHONGDUANLSH><MessageId>{9}</MessageId>"
-            , hisOperatorNo, operatorName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, Guid.NewGuid().ToString());
+            , operatorNo, operatorName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, Guid.NewGuid().ToString());
             XmlElement node;
             foreach (KeyValuePair<string, string> pair in inParams)
             {
@@ -734,9 +733,8 @@ namespace HisProxy.Interfaces.Expand
             try
             {
                 string tradeTypeName = GetTradeTypeName(tradeType);
-                string inMsg = inData;
                 string outMsg = string.Empty;
-                int ret = RunSimpleService(tradeTypeName, inMsg, ref outMsg);
+                int ret = RunSimpleService(tradeTypeName, inData, ref outMsg);
                 // Success here is return code 1, while GetMedStrInfoEx treats 0 as success. Each
                 // method must be paired with the interface whose convention it follows.
                 if (ret != 1)
@@ -760,9 +758,8 @@ namespace HisProxy.Interfaces.Expand
             try
             {
                 string tradeTypeName = GetTradeTypeName(tradeType);
-                string inMsg = inData;
                 string outMsg = string.Empty;
-                int ret = RunSimpleService(tradeTypeName, inMsg, ref outMsg);
+                int ret = RunSimpleService(tradeTypeName, inData, ref outMsg);
                 // Only 0 counts as success on this path, which all HIS4 Ex methods use.
                 if (ret != 0)
                 {
