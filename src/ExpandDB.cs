@@ -535,7 +535,7 @@ namespace BRARARIO.Common
                     return 0;
             }
             int count = 0;
-            DateTime dtPreExecTime = Convert.ToDateTime( row["ExpandTime"] );
+            DateTime dtExpandTime = Convert.ToDateTime( row["ExpandTime"] );
             for (int j = 0; j < takeList.Length - 1; j++)
             {
                 // Each slot's offset is (length of the previous takeList entry + 1) * 5 minutes.
@@ -544,9 +544,9 @@ namespace BRARARIO.Common
                 dTakeTime = dTakeTime.AddMinutes( (takeList[j].Length + 1) * 5 );
                 // Only slots on the same calendar day as ExpandTime and not before it are counted.
                 // ToShortDateString follows the current culture, which both sides share.
-                if (dTakeTime.ToShortDateString() == dtPreExecTime.ToShortDateString())
+                if (dTakeTime.ToShortDateString() == dtExpandTime.ToShortDateString())
                 {
-                    if (dTakeTime < dtPreExecTime)
+                    if (dTakeTime < dtExpandTime)
                         continue;
                     count++;
                 }

@@ -124,10 +124,10 @@ namespace BRARARIO.Common
           // For TPN orders (OrderType "2") the running total starts at UsedQty and grows by Dose
           // after each generated record, so each record sees the quantity used before it; other
           // orders keep a constant 1.
-          decimal decTotQty = 1;
+          decimal decUsedQty = 1;
           if (strOrderType == "2")
           {
-            decTotQty = Convert.ToDecimal(drRow["UsedQty"]);
+            decUsedQty = Convert.ToDecimal(drRow["UsedQty"]);
           }
 
           foreach (DTTemp item in tm.ExpandTime)
@@ -142,7 +142,7 @@ namespace BRARARIO.Common
               // number.
               drRow["InvNo"] = strInvNo;
               drRow["InvNo"] = GetNewTpnInvNo(drRow, item.ExpandTime, invModel);
-              PubExpanHelper.GetTotQty(Query, drRow, decTotQty, item.ExpandTime, item.Index2);
+              PubExpanHelper.GetTotQty(Query, drRow, decUsedQty, item.ExpandTime, item.Index2);
             }
             DataResult tempResult = NewExpand(drRow, item.ExpandTime, execQty, decModQty, strUnit, string.Empty, string.Empty, log);
             if (!tempResult.Success)
@@ -150,7 +150,7 @@ namespace BRARARIO.Common
               return tempResult;
             }
             result.RecordIdes.AddRange(tempResult.RecordIdes);
-            decTotQty += Convert.ToDecimal(drRow["Dose"]);
+            decUsedQty += Convert.ToDecimal(drRow["Dose"]);
           }
           // Restores the original InvNo on the row after the loop, since the TPN branch overwrote
           // it. An early return on a failed record skips this line.

@@ -200,10 +200,10 @@ namespace BRARARIO.Common
             if (timePointS.Length > 1)
             {
                 tm.DayNum = (timePointS.Length);              //设置时间数组长度；
-                int sendIndex = 0;
+                int iFirstDayExpand = 0;
                 if (bFirstTime)
                 {
-                    FirstDayExpand(drRow, timePointS, tm, ref sendIndex);
+                    FirstDayExpand(drRow, timePointS, tm, ref iFirstDayExpand);
                 }
                 DateTime expandTime1 = Convert.ToDateTime(drRow["ExpandTime"]);
                 string repeatType = StrHelper.Obj2StrTrim(drRow["RepeatType"]);
@@ -258,8 +258,8 @@ namespace BRARARIO.Common
                     {
                         return tm;
                     }
-                    SetMedItemTimes(drRow, timePointS, endTime, invModel, tm, sendIndex, ref deTime);
-                    sendIndex = 0; //首日展开只执行一次
+                    SetMedItemTimes(drRow, timePointS, endTime, invModel, tm, iFirstDayExpand, ref deTime);
+                    iFirstDayExpand = 0; //首日展开只执行一次
                     // A time point landing exactly at midnight is moved back one minute. The next
                     // GetTakeDate call uses deTime.Date, so this keeps that date on the day just
                     // expanded rather than the following one.

@@ -463,15 +463,15 @@ namespace BRARARIO.Common
                 return null;
             }
 
-            DateTime nximeTime = DateTime.Now;
+            DateTime nowTime = DateTime.Now;
             expandTime = PubCommon.GetNextOnLineTime(dbHelper.Query, zone, ward, DateTime.Now, IOrderType.诊疗);
 
             // Example: at 10:00, if the next online time is today at 16:00, the lookup is repeated
             // from the same time tomorrow, so the batch targets tomorrow's schedule point.
-            if (expandTime.Date == nximeTime.Date)//今天要展开的，重新获取明天的时间计算。
+            if (expandTime.Date == nowTime.Date)//今天要展开的，重新获取明天的时间计算。
             {
-                nximeTime = nximeTime.AddDays(1);
-                expandTime = PubCommon.GetNextOnLineTime(dbHelper.Query, zone, ward, nximeTime, IOrderType.诊疗);
+                nowTime = nowTime.AddDays(1);
+                expandTime = PubCommon.GetNextOnLineTime(dbHelper.Query, zone, ward, nowTime, IOrderType.诊疗);
             }
 
             DataTable dt = dbHelper.GetBatchOrderByWard(ward, zone, expandTime);
@@ -2492,10 +2492,10 @@ namespace BRARARIO.Common
             // First throws if the table has no row for orderNo. TreatTime is parsed from text, so
             // an empty value throws.
             var tmpDr = rows.First(n => StrHelper.Obj2StrTrim(n["OrderNo"]).Equals(orderNo));
-            DateTime endEto = DateTime.Parse(StrHelper.Obj2StrTrim(tmpDr["TreatTime"]));
-            if (dtExpandTime > endEto)
+            DateTime treatTime = DateTime.Parse(StrHelper.Obj2StrTrim(tmpDr["TreatTime"]));
+            if (dtExpandTime > treatTime)
             {
-                dtExpandTime = endEto;
+                dtExpandTime = treatTime;
             }
             return dtExpandTime;
 

@@ -352,8 +352,8 @@ namespace BRARARIO.Common
                 // A PRN or CX order expands a single record at expandTime, with index 0 and the
                 // current UsedQty as base.
                 decimal QtyTot = PubExpanHelper.GetTotQty(Query, drRow, baseQty, expandTime, 0);
-                string admDocId = drRow["SaleUnit"].Obj2StrTrim();
-                expandResult = NewExpand(drRow, expandTime, execQty, QtyTot, admDocId, string.Empty, string.Empty, log);
+                string saleUnit = drRow["SaleUnit"].Obj2StrTrim();
+                expandResult = NewExpand(drRow, expandTime, execQty, QtyTot, saleUnit, string.Empty, string.Empty, log);
 
             }
             catch (Exception ex)
@@ -383,8 +383,8 @@ namespace BRARARIO.Common
                 // The quantity and unit come from the order totals (TotDrugQty and TotDrugUnit)
                 // rather than GetTotQty.
                 decimal QtyTot = PubCommon.GetDecNum(drRow["TotDrugQty"]);
-                string admDocId = drRow["TotDrugUnit"].Obj2StrTrim();
-                expandResult = NewExpand(drRow, PreExecTime, execQty, QtyTot, admDocId, string.Empty, string.Empty, log);
+                string totDrugUnit = drRow["TotDrugUnit"].Obj2StrTrim();
+                expandResult = NewExpand(drRow, PreExecTime, execQty, QtyTot, totDrugUnit, string.Empty, string.Empty, log);
                 if (!(expandResult.Success))
                 {
                     return expandResult;

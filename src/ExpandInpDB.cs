@@ -124,7 +124,7 @@ namespace BRARARIO.Common
                     {
                         tm.Format();
                         string invNo = StrHelper.Obj2StrTrim(drRow["InvNo"]);
-                        decimal totDrugQty = Convert.ToDecimal(drRow["UsedQty"]);
+                        decimal used = Convert.ToDecimal(drRow["UsedQty"]);
                         foreach (var time in tm.ExpandTime)
                         {
                             // InvNo is reset to the order's own value before each slot, so
@@ -132,7 +132,7 @@ namespace BRARARIO.Common
                             // previous slot's result. It is restored again after the loop.
                             drRow["InvNo"] = invNo;
                             drRow["InvNo"] = GetNewTpnInvNo(drRow, time.ExpandTime, invModel);
-                            var lastTotQty = PubExpanHelper.GetTotQty(Query, drRow, totDrugQty, time.ExpandTime, time.Index2);
+                            var lastTotQty = PubExpanHelper.GetTotQty(Query, drRow, used, time.ExpandTime, time.Index2);
                             string saleUnit = StrHelper.Obj2StrTrim(drRow["SaleUnit"]);
                             var jr = NewExpand(drRow, time.ExpandTime, execQty, lastTotQty, saleUnit,
                                 string.Empty, string.Empty, log);
@@ -147,7 +147,7 @@ namespace BRARARIO.Common
                             // The running total grows by one dose per expanded slot. GetTotQty
                             // receives this total, so each record's quantity builds on the earlier
                             // ones.
-                            totDrugQty = totDrugQty + Convert.ToDecimal(drRow["Dose"]);
+                            used = used + Convert.ToDecimal(drRow["Dose"]);
                         }
                         drRow["InvNo"] = invNo;
                     }
@@ -193,10 +193,10 @@ namespace BRARARIO.Common
             // DayNum is the number of pieces of the time-point pattern, one more than its '1'
             // flags (4 for three flags); TimeModel.Format takes the extra one off again.
             tm.DayNum = timePoints.Length;
-            int IIStyle = 0; //展开时间标识
+            int iFirstDayExpand = 0; //展开时间标识
             if (bFirstTime) ////第一次展开
             {
-                FirstDayExpand(drRow, timePoints, tm, ref IIStyle);
+                FirstDayExpand(drRow, timePoints, tm, ref iFirstDayExpand);
             }
             DateTime expandTime = Convert.ToDateTime(drRow["ExpandTime"]); //最后一次展开时间  
             string repeatType = StrHelper.Obj2StrTrim(drRow["RepeatType"]);
@@ -260,7 +260,7 @@ namespace BRARARIO.Common
                         return tm;
                     }
                     ///得到医嘱信息
-                    SetMedItemTimes(drRow, timePoints, endTime, invModel, tm, IIStyle,
+                    SetMedItemTimes(drRow, timePoints, endTime, invModel, tm, iFirstDayExpand,
                         ref takeStartDate);
                     // A slot that lands exactly on midnight is moved back one minute so it is
                     // counted with the previous day.
@@ -272,9 +272,9 @@ namespace BRARARIO.Common
                     {
                         Log4net.Error("时间点重复");
                     }
-                    // IIStyle is set only by FirstDayExpand. It is reset after the first day that
+                    // iFirstDayExpand is set only by FirstDayExpand. It is reset after the first day that
                     // gets expanded, so the first-day handling applies once.
-                    IIStyle = 0; //首日展开只执行一次
+                    iFirstDayExpand = 0; //首日展开只执行一次
                 }
             }
             return tm;
@@ -346,8 +346,8 @@ namespace BRARARIO.Common
                 drRow["InvNo"] = GetNewTpnInvNo(drRow, expandTime, invModel);
 
 
-                decimal totDrugQty = Convert.ToDecimal(drRow["UsedQty"]);
-                decimal lastTotQty = PubExpanHelper.GetTotQty(Query, drRow, totDrugQty, expandTime, 0);
+                decimal used = Convert.ToDecimal(drRow["UsedQty"]);
+                decimal lastTotQty = PubExpanHelper.GetTotQty(Query, drRow, used, expandTime, 0);
                 string saleUnit = StrHelper.Obj2StrTrim(drRow["SaleUnit"]);
 
                 jr = NewExpand(drRow, expandTime, execQty, lastTotQty, saleUnit, string.Empty, string.Empty, log);
@@ -452,8 +452,8 @@ namespace BRARARIO.Common
                 // Rows are strings formatted as "yyyy-MM-dd HH:mm:ss", so comparing them as text
                 // in this filter keeps the order of the times. dr[0] throws when no slot lies
                 // ahead, and the catch turns that into MaxDateTime.
-                string orderby = string.Format("PreExpandDateTime > '{0}'", OrderTime.ToString("yyyy-MM-dd HH:mm:ss"));
-                DataRow[] dr = dtExpandScheduleList.Select(orderby, "PreExpandDateTime ASC");
+                string filter = string.Format("PreExpandDateTime > '{0}'", OrderTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                DataRow[] dr = dtExpandScheduleList.Select(filter, "PreExpandDateTime ASC");
                 return Convert.ToDateTime(dr[0]["ProvideDrugTime"]);
             }
             catch
@@ -475,8 +475,8 @@ namespace BRARARIO.Common
             try
             {
                 DataTable dtExpandScheduleList = GetExpandScheduleList(zone, ward, orderTime, orderType);
-                string orderby = string.Format("PreExpandDateTime > '{0}'", orderTime.ToString("yyyy-MM-dd HH:mm:ss"));
-                DataRow[] dr = dtExpandScheduleList.Select(orderby, "PreExpandDateTime ASC");
+                string filter = string.Format("PreExpandDateTime > '{0}'", orderTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                DataRow[] dr = dtExpandScheduleList.Select(filter, "PreExpandDateTime ASC");
 
                 return Convert.ToDateTime(dr[0]["PreExpandDateTime"]);
             }
@@ -503,8 +503,8 @@ namespace BRARARIO.Common
 
                 // The seconds are cut off, so a slot in the same minute as NowTime still counts as
                 // coming after it.
-                string orderby = string.Format("PreExpandDateTime > '{0}'", NowTime.ToString("yyyy-MM-dd HH:mm:00"));
-                DataRow[] dr = dtExpandScheduleList.Select(orderby, "PreExpandDateTime ASC");
+                string filter = string.Format("PreExpandDateTime > '{0}'", NowTime.ToString("yyyy-MM-dd HH:mm:00"));
+                DataRow[] dr = dtExpandScheduleList.Select(filter, "PreExpandDateTime ASC");
                 return Convert.ToDateTime(dr[0]["ProvideDrugTime"]);
             }
             catch
@@ -518,8 +518,8 @@ namespace BRARARIO.Common
             try
             {
                 DataTable dtExpandScheduleList = GetExpandScheduleList(Zone, Ward, OrderTime, orderType);
-                string orderby = string.Format("PreExpandDateTime < '{0}'", OrderTime.ToString("yyyy-MM-dd HH:mm:ss"));
-                DataRow[] dr = dtExpandScheduleList.Select(orderby, "PreExpandDateTime DESC");
+                string filter = string.Format("PreExpandDateTime < '{0}'", OrderTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                DataRow[] dr = dtExpandScheduleList.Select(filter, "PreExpandDateTime DESC");
                 // When no slot in the list comes before OrderTime, the latest make day before
                 // OrderTime's date is used instead.
                 if (dr != null && dr.Length > 0)

@@ -248,10 +248,10 @@ namespace BRARARIO.Common
             }
             // The record ID comes from the database sequence before the insert, and the items
             // insert under this ID.
-            int t = helper.GetMedExpanOrder_RecordId(dbHelper, "dbo.Seq_MedExpanOrder_RecordId");
+            int recordId = helper.GetMedExpanOrder_RecordId(dbHelper, "dbo.Seq_MedExpanOrder_RecordId");
             MedExpanOrderEntity moeEntity = new MedExpanOrderEntity()
             {
-                RecordId = t,
+                RecordId = recordId,
                 OrderNo = orderNo,
                 VisitNo = StrHelper.Obj2StrTrim(drNow["VisitNo"]),
                 VsDrNo = StrHelper.Obj2StrTrim(drNow["VsDrNo"]),
@@ -899,22 +899,22 @@ namespace BRARARIO.Common
                         drRow["ExpireTime"] = Convert.ToDateTime(drLast["PreExecTime"]).AddHours(iExpireHour);
                         break;
                     case 2: //有两次使用记录
-                        DataRow drPenultimate = dtDrug.Rows[0];
-                        DataRow drLast2 = dtDrug.Rows[1];
+                        DataRow drLatest = dtDrug.Rows[0];
+                        DataRow drPrevious = dtDrug.Rows[1];
                         // Checks whether the older dispense's expiry window reaches past the newer
                         // dispense's time. If it does, both dispenses overlap and usage is counted
                         // up to the order's ExpandTime.
-                        DateTime dtmPenultimate = Convert.ToDateTime(drLast2["PreExecTime"]).AddHours(iExpireHour);
-                        if (dtmPenultimate > Convert.ToDateTime(drPenultimate["PreExecTime"]))
+                        DateTime dtmPreviousExpire = Convert.ToDateTime(drPrevious["PreExecTime"]).AddHours(iExpireHour);
+                        if (dtmPreviousExpire > Convert.ToDateTime(drLatest["PreExecTime"]))
                         {
                             //补展开或者再次展开采用此逻辑
-                            decUsed = GetTotalUsed(dbHelper, drRow, StrHelper.Obj2StrTrim(drPenultimate["PreExecTime"]));
+                            decUsed = GetTotalUsed(dbHelper, drRow, StrHelper.Obj2StrTrim(drLatest["PreExecTime"]));
                             decRemaining = GetOneDrugQty(dbHelper, drRow);
                             // Once usage has eaten up the whole dispense, the leftover is cleared
                             // and will not expire.
                             if (decRemaining > decUsed)
                             {
-                                drRow["ExpireTime"] = Convert.ToDateTime(drPenultimate["PreExecTime"]).AddHours(iExpireHour);
+                                drRow["ExpireTime"] = Convert.ToDateTime(drLatest["PreExecTime"]).AddHours(iExpireHour);
                                 drRow["ExpireQty"] = decRemaining - decUsed;
                             }
                             else
@@ -926,9 +926,9 @@ namespace BRARARIO.Common
                         else
                         {
                             decRemaining = GetOneDrugQty(dbHelper, drRow);
-                            decUsed = GetTotalUsedAfterGive(dbHelper, drRow, drPenultimate["PreExecTime"]);
+                            decUsed = GetTotalUsedAfterGive(dbHelper, drRow, drLatest["PreExecTime"]);
                             drRow["ExpireQty"] = decRemaining - decUsed;
-                            drRow["ExpireTime"] = Convert.ToDateTime(drPenultimate["PreExecTime"]).AddHours(iExpireHour);
+                            drRow["ExpireTime"] = Convert.ToDateTime(drLatest["PreExecTime"]).AddHours(iExpireHour);
                         }
                         break;
                 }
@@ -1224,10 +1224,8 @@ namespace BRARARIO.Common
                     else
                     {
                         //存在但不是本次药品，删除原有药品
-                        string visitNo = StrHelper.Obj2StrTrim(spacialTable.Rows[0]["ItemCode"]);
-                        // The ItemCode of the existing special drug is passed as the first
-                        // argument to the delete, despite the variable name.
-                        pshelper.DeleteSpacialOrder(dbHelper, visitNo, strVisitNo);
+                        string itemCode = StrHelper.Obj2StrTrim(spacialTable.Rows[0]["ItemCode"]);
+                        pshelper.DeleteSpacialOrder(dbHelper, itemCode, strVisitNo);
                     }
                 }
 
@@ -1695,8 +1693,8 @@ namespace BRARARIO.Common
             query.Command.Add(strSql);
             DataTable dt = query.ExecuteQuery();
             // Rows[0] is read without a check, so a query that returns no row throws.
-            string pageId = StrHelper.Obj2StrTrim(dt.Rows[0][0]);
-            return pageId;
+            string nextValue = StrHelper.Obj2StrTrim(dt.Rows[0][0]);
+            return nextValue;
         }
         /// <summary>
         /// 自增ID
@@ -1708,8 +1706,8 @@ namespace BRARARIO.Common
         {
             if (string.IsNullOrEmpty(seqName)) throw new ArgumentException("序列名称为空");
             string strSql = "SELECT NEXT VALUE FOR " + seqName;
-            string pageId = StrHelper.Obj2StrTrim(conn.ExecuteScalar(strSql));
-            return pageId;
+            string nextValue = StrHelper.Obj2StrTrim(conn.ExecuteScalar(strSql));
+            return nextValue;
         }
         #region 记录冻结日志
         /// <summary>
@@ -1769,7 +1767,7 @@ namespace BRARARIO.Common
         {
             DataTable dt = GetPtData(visitNo);
             Sql query = SqlDB.GetIntace();
-            string pageId = GetSequeue(query, "HealthCare.dbo.Seq_SendMessage_MessageId");
+            string messageId = GetSequeue(query, "HealthCare.dbo.Seq_SendMessage_MessageId");
             string strSql = @" INSERT  INTO  HealthCare.dbo.SendMessage( [ID]
            ,[MessageId], 
            [MessageType], 
@@ -1807,7 +1805,7 @@ namespace BRARARIO.Common
             query.Command.Clear();
             query.Command.Add(strSql);
             query.ParamByName("ID").SetString(Guid.NewGuid().ToString());
-            query.ParamByName("MessageId").SetString(pageId);
+            query.ParamByName("MessageId").SetString(messageId);
             query.ParamByName("MessageType").SetString("9");
             query.ParamByName("SendUserId").SetString("系统服务");
             query.ParamByName("SendUserName").SetString("系统服务");

@@ -52,20 +52,20 @@ namespace BRARARIO.Common
                 this.ExpandTime = this.ExpandTime.OrderBy(n => n.ExpandTime).ToList();
                 // This is the earliest time, the same as the first element after the sort. Only
                 // its date part is used, to pick out the first day.
-                DateTime num = this.ExpandTime.Min(n => n.ExpandTime);
+                DateTime firstTime = this.ExpandTime.Min(n => n.ExpandTime);
                 //将第一天的时间提取出来
-                List<DTTemp> dtFristDayTemp = this.ExpandTime.Where(n => n.ExpandTime.Date == num.Date).ToList();
+                List<DTTemp> dtFristDayTemp = this.ExpandTime.Where(n => n.ExpandTime.Date == firstTime.Date).ToList();
                 //求出第一天的时间与用药总天数的差
-                int num1 = this.DayNum - dtFristDayTemp.Count() - 1;
+                int firstOffset = this.DayNum - dtFristDayTemp.Count() - 1;
                 // The first-day items are in ascending time order, so offsets rise with the time
-                // of day. Example: DayNum 7 with 3 first-day doses gives num1 = 7 - 3 - 1 = 3, so
+                // of day. Example: DayNum 7 with 3 first-day doses gives firstOffset = 7 - 3 - 1 = 3, so
                 // the offsets are 3, 4 and 5. A small DayNum or a large first-day count can make
                 // the offsets negative. Only first-day items get Index2, and later days keep their
                 // previous value. IsFirstDay is not set here.
-                for (var num2 = 0; num2 < dtFristDayTemp.Count(); num2++)
+                for (var i = 0; i < dtFristDayTemp.Count(); i++)
                 {
                     //此属性标识，用于保存与表格的列偏移量
-                    dtFristDayTemp[num2].Index2 = num1 + num2;
+                    dtFristDayTemp[i].Index2 = firstOffset + i;
                 }
             }
         }
